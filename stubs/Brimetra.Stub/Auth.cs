@@ -20,6 +20,66 @@ namespace Brimetra.Stub
             _server = server;
             server.Api("/app/token", AppToken);
             server.Api("/user/login/system", r => LoginSystem(r));
+            server.Api("/user/code/email", r => SendCode(r.Need("email", "邮箱")));
+            server.Api("/user/code/mobile", r => SendCode(r.Need("mobile", "手机号")));
+            server.Api("/user/login/email", r => LoginByCode(r, "email", "邮箱"));
+            server.Api("/user/login/mobile", r => LoginByCode(r, "mobile", "手机号"));
+            server.Api("/user/create", Create);
+            server.Api("/user/my/info", r => Public(r.User));
+        }
+
+        private readonly Dictionary<string, string> _codes = new Dictionary<string, string>();   // 邮箱/手机号 → 验证码
+
+        // 短信/邮件发不了：验证码打印在替身控制台
+        private object SendCode(string to)
+        {
+            var code = new Random().Next(100000, 1000000).ToString();
+            lock (_codes) _codes[to] = code;
+            Console.WriteLine("[验证码] " + to + " → " + code);
+            return null;
+        }
+
+        private void CheckCode(string to, string code)
+        {
+            lock (_codes)
+            {
+                if (!_codes.TryGetValue(to, out var sent) || sent != code) throw new ApiError("验证码错误");
+                _codes.Remove(to);
+            }
+        }
+
+        private object LoginByCode(Req r, string field, string label)
+        {
+            var to = r.Need(field, label);
+            CheckCode(to, r.Need("code", "验证码"));
+            var key = field == "mobile" ? "phone" : "email";
+            Dictionary<string, object> user;
+            lock (_server.Store.Gate) user = _server.Store.Users.FirstOrDefault(u => Jx.Str(u, key) == to);
+            return Session(user ?? throw new ApiError("该" + label + "未注册"));
+        }
+
+        // 注册：mode = username / email / mobile；邮箱与手机号需验证码
+        private object Create(Req r)
+        {
+            var mode = r.Str("mode");
+            var account = r.Need("account", "账号");
+            var pwd = r.Need("password", "密码");
+            if (pwd.Length < 6) throw new ApiError("密码至少 6 位");
+            var key = mode == "email" ? "email" : mode == "mobile" ? "phone" : "account";
+            if (mode != "username") CheckCode(account, r.Need("code", "验证码"));
+            lock (_server.Store.Gate)
+            {
+                var users = _server.Store.Users;
+                if (users.Any(u => new[] { "account", "email", "phone" }.Any(k => Jx.Str(u, k) == account))) throw new ApiError("账号已存在");
+                var user = new Dictionary<string, object>
+                {
+                    { "id", users.Max(u => Jx.Int(u, "id")) + 1 }, { "account", "" }, { "password", pwd }, { "nickName", r.Need("nickname", "昵称") },
+                    { "avatar", "" }, { "phone", "" }, { "email", "" }, { "realName", "" }, { "sex", r.Int("sex") }, { "birthday", r.Str("birthday") }
+                };
+                user[key] = account;
+                users.Add(user);
+                return Public(user);
+            }
         }
 
         private object AppToken(Req r)

@@ -1,6 +1,9 @@
 // 平台后端的替身（stand-in）：地图服务商拿不到，用 seed.json 里的小地名表做检索、逆地理（最近点）与 IP 定位。
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Linq;
 using Brimetra.Core;
 
@@ -30,6 +33,11 @@ namespace Brimetra.Stub
                     { "address_reference", new Dictionary<string, object> { { "road", new Dictionary<string, object> { { "title", Jx.Str(p, "road") } } } } },
                     { "location", Loc(p) } } } };
             });
+            s.Raw("/map/tile", r =>
+            {
+                if (!s.Auth.AppOk(r.Header("X-App-Id"), r.Header("X-App-Token"))) { r.Ctx.Response.StatusCode = 403; r.Ctx.Response.Close(); return; }
+                Tile(r, store);
+            });
             s.Api("/map/ip", r =>
             {
                 // 按来源 IP 前缀查地名表里的 ip 字段，查不到用第一个地点
@@ -37,6 +45,40 @@ namespace Brimetra.Stub
                 var p = store.Places.FirstOrDefault(x => Jx.Str(x, "ip") != "" && ip.StartsWith(Jx.Str(x, "ip"))) ?? store.Places[0];
                 return new Dictionary<string, object> { { "ip", ip }, { "location", Loc(p) }, { "ad_info", Region(p) } };
             });
+        }
+
+        // 瓦片渲染拿不到：底图（vec_w）画底色与网格，注记（cva_w）在透明底上写出落在本瓦片里的地名
+        private static void Tile(Req r, Store store)
+        {
+            int x = r.Int("x"), y = r.Int("y"), z = r.Int("z");
+            bool labels = r.Str("type") == "cva_w";
+            byte[] png;
+            using (var bmp = new Bitmap(256, 256))
+            {
+                using (var g = Graphics.FromImage(bmp))
+                {
+                    g.Clear(labels ? Color.Transparent : Color.FromArgb(242, 239, 233));
+                    if (!labels)
+                        using (var pen = new Pen(Color.FromArgb(214, 208, 196)))
+                            for (int i = 0; i <= 256; i += 64) { g.DrawLine(pen, i, 0, i, 256); g.DrawLine(pen, 0, i, 256, i); }
+                    using (var font = new Font(FontFamily.GenericSansSerif, 10f))
+                        foreach (var p in store.Places)
+                        {
+                            double n = 256.0 * (1 << z), lat = Jx.Dbl(p, "lat") * Math.PI / 180;
+                            double px = (Jx.Dbl(p, "lng") + 180) / 360 * n - x * 256;
+                            double py = (1 - Math.Log(Math.Tan(lat) + 1 / Math.Cos(lat)) / Math.PI) / 2 * n - y * 256;
+                            if (px < 0 || px >= 256 || py < 0 || py >= 256) continue;
+                            if (labels) g.DrawString(Jx.Str(p, "name"), font, Brushes.DarkSlateGray, (float)px + 6, (float)py - 8);
+                            else g.FillEllipse(Brushes.IndianRed, (float)px - 4, (float)py - 4, 8, 8);
+                        }
+                }
+                using (var ms = new MemoryStream()) { bmp.Save(ms, ImageFormat.Png); png = ms.ToArray(); }
+            }
+            var resp = r.Ctx.Response;
+            resp.ContentType = "image/png";
+            resp.ContentLength64 = png.Length;
+            resp.OutputStream.Write(png, 0, png.Length);
+            resp.Close();
         }
 
         private static string Full(Dictionary<string, object> p) =>

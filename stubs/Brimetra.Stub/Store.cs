@@ -22,6 +22,8 @@ namespace Brimetra.Stub
         public readonly object Gate = new object();
         public List<Dictionary<string, object>> Users;
         public List<Dictionary<string, object>> Places;
+        public List<Dictionary<string, object>> Sellers;
+        public List<Dictionary<string, object>> Employees;
         public List<string> Apps;
         private readonly Dictionary<string, StubFile> _files = new Dictionary<string, StubFile>();
 
@@ -36,6 +38,8 @@ namespace Brimetra.Stub
             {
                 Users = Maps(seed, "users"),
                 Places = Maps(seed, "places"),
+                Sellers = Maps(seed, "sellers"),
+                Employees = Maps(seed, "employees"),
                 Apps = Jx.GetList(seed, "apps").Select(x => Jx.ToStr(x)).ToList(),
             };
             s.PutFile("/villa/app-config.json", Encoding.UTF8.GetBytes(Json.Stringify(Jx.Get(seed, "appConfig"))), "application/json");

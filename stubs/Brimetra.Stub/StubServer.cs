@@ -36,6 +36,7 @@ namespace Brimetra.Stub
             Auth = new Auth(this);
             Sse = new SseHub(this);
             MapApi.Register(this);
+            SellerApi.Register(this);
         }
 
         /// <summary>登记一个返回信封的接口；处理函数返回 data。</summary>

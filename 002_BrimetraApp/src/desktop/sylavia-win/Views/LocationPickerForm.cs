@@ -668,7 +668,7 @@ namespace Brimetra.App
             {
                 if (!string.IsNullOrEmpty(appToken))
                 {
-                    req.Headers.TryAddWithoutValidation("X-App-Id", "YOUR_APP_ID");
+                    req.Headers.TryAddWithoutValidation("X-App-Id", AppConst.AppId);
                     req.Headers.TryAddWithoutValidation("X-App-Token", appToken);
                 }
                 using (var resp = await Http.Media.SendAsync(req).ConfigureAwait(false))
