@@ -74,9 +74,9 @@ namespace Brimetra.App
 
         private async void ShowView(string key)
         {
+            SetNavHighlight(key);
             var view = CreateView(key);
             if (view == null) return;
-            SetNavHighlight(key);
             _viewKey = key;
             ClearContent();
             _view = view;
