@@ -23,6 +23,16 @@ namespace Brimetra.Stub
             });
         }
 
+        /// <summary>用户（本人或员工）所属的某业务卖家；没有则 null。</summary>
+        public static Dictionary<string, object> SellerOf(Store store, int uid, string biz)
+        {
+            lock (store.Gate)
+            {
+                var ids = store.Employees.Where(e => Jx.Int(e, "userId") == uid).Select(e => Jx.Int(e, "sellerId")).ToList();
+                return store.Sellers.FirstOrDefault(x => Jx.Str(x, "bizType") == biz && (Jx.Int(x, "userId") == uid || ids.Contains(Jx.Int(x, "id"))));
+            }
+        }
+
         private static Dictionary<string, object> Identity(Dictionary<string, object> seller, string role) =>
             new Dictionary<string, object> { { "bizType", Jx.Str(seller, "bizType") }, { "sellerId", Jx.Int(seller, "id") }, { "role", role } };
     }

@@ -25,6 +25,9 @@ namespace Brimetra.Stub
         public List<Dictionary<string, object>> Sellers;
         public List<Dictionary<string, object>> Employees;
         public List<string> Apps;
+        public Dictionary<string, List<Dictionary<string, object>>> Listings;   // carpooling / operation / cabin / house
+        public List<Dictionary<string, object>> Packages;
+        public List<Dictionary<string, object>> Orders;
         private readonly Dictionary<string, StubFile> _files = new Dictionary<string, StubFile>();
 
         public static Store Load()
@@ -41,6 +44,9 @@ namespace Brimetra.Stub
                 Sellers = Maps(seed, "sellers"),
                 Employees = Maps(seed, "employees"),
                 Apps = Jx.GetList(seed, "apps").Select(x => Jx.ToStr(x)).ToList(),
+                Listings = new[] { "carpooling", "operation", "cabin", "house" }.ToDictionary(k => k, k => Maps(Jx.Get(seed, "listings"), k)),
+                Packages = Maps(seed, "packages"),
+                Orders = Maps(seed, "orders"),
             };
             s.PutFile("/villa/app-config.json", Encoding.UTF8.GetBytes(Json.Stringify(Jx.Get(seed, "appConfig"))), "application/json");
             var rel = Jx.GetMap(seed, "release");
@@ -62,6 +68,13 @@ namespace Brimetra.Stub
             var now = DateTime.UtcNow;
             lock (Gate) _files[path] = new StubFile { Bytes = bytes, Type = type, Modified = now.AddTicks(-(now.Ticks % TimeSpan.TicksPerSecond)) };
         }
+
+        public void RemoveFile(string path)
+        {
+            lock (Gate) _files.Remove(path);
+        }
+
+        public static int NextId(List<Dictionary<string, object>> list) => list.Count == 0 ? 1 : list.Max(x => Jx.Int(x, "id")) + 1;
 
         /// <summary>发布一个 Windows 端版本：安装包 + latest.json（sha256 按安装包实算）。</summary>
         public void PublishRelease(string version, string notes, byte[] setup)

@@ -37,6 +37,8 @@ namespace Brimetra.Stub
             Sse = new SseHub(this);
             MapApi.Register(this);
             SellerApi.Register(this);
+            ListingApi.Register(this);
+            VillaApi.Register(this);
         }
 
         /// <summary>登记一个返回信封的接口；处理函数返回 data。</summary>
@@ -151,6 +153,19 @@ namespace Brimetra.Stub
         public string Str(string key) => Jx.Str(Body, key, "").Trim();
         public int Int(string key, int def = 0) => Jx.Int(Body, key, def);
         public double Dbl(string key) => Jx.Dbl(Body, key, 0);
+
+        /// <summary>按 page、perPage 分页：{list, pageCount}。</summary>
+        public object Page(IEnumerable<Dictionary<string, object>> rows)
+        {
+            var all = rows.ToList();
+            int per = Math.Max(1, Int("perPage", 10)), page = Math.Max(1, Int("page", 1));
+            return new Dictionary<string, object>
+            {
+                { "list", all.Skip((page - 1) * per).Take(per).ToList() },
+                { "pageCount", Math.Max(1, (all.Count + per - 1) / per) },
+                { "total", all.Count }
+            };
+        }
 
         /// <summary>必填字段，空则报错。</summary>
         public string Need(string key, string label)

@@ -30,7 +30,7 @@ namespace Brimetra.App
         private static string Cover(object raw)
         {
             var first = ParseList(Jx.Get(raw, "images")).FirstOrDefault(x => !IsVideo(x));
-            return first as string ?? Jx.Str(first, "url", Jx.Str(raw, "cover"));
+            return ImageUtil.BuildImageUrl(first as string ?? Jx.Str(first, "url", Jx.Str(raw, "cover")));
         }
 
         private static string Region(object raw, params string[] keys) =>
