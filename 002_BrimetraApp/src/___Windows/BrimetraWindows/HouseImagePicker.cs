@@ -29,6 +29,9 @@ internal class HouseImagePicker : FlowLayoutPanel
         Rebuild();
     }
 
+    // 句柄创建时（属性与事件都已设好）再建一次，添加块才带上 AllowVideo 与已订阅的事件
+    protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); Rebuild(); }
+
     public int Count => _urls.Count;
     public int ImageCount => _videos.Count(v => !v);
     public int VideoCount => _videos.Count(v => v);

@@ -316,6 +316,7 @@ namespace Brimetra.App
         {
             var editor = new HouseRoomEditor(_rooms.Count, room);
             editor.RemoveRequested += (s, ev) => RemoveRoom(editor);
+            editor.Images.AddRequested += async (s, ev) => await UploadInto(editor.Images);
             editor.SetWidth(Math.Max(240, FieldWidth - 24));   // 随窗口宽自适应（铺满可变宽度面板）
             _rooms.Add(editor);
             _roomsHost.Controls.Add(editor);
