@@ -133,7 +133,8 @@ namespace Brimetra.Stub
             f.Remove("delimg");
         }
 
-        private static IEnumerable<object> Items(object raw) => raw as IEnumerable<object> ?? (raw as System.Collections.IEnumerable)?.Cast<object>() ?? Enumerable.Empty<object>();
+        /// <summary>JSON 数组 → 元素；其它（含字符串）→ 空。</summary>
+        public static IEnumerable<object> Items(object raw) => raw is string ? Enumerable.Empty<object>() : (raw as System.Collections.IEnumerable)?.Cast<object>() ?? Enumerable.Empty<object>();
 
         private static Dictionary<string, object> OwnHouse(Req r, Dictionary<string, object> house)
         {

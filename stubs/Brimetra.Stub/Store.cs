@@ -28,6 +28,8 @@ namespace Brimetra.Stub
         public Dictionary<string, List<Dictionary<string, object>>> Listings;   // carpooling / operation / cabin / house
         public List<Dictionary<string, object>> Packages;
         public List<Dictionary<string, object>> Orders;
+        public List<Dictionary<string, object>> Transactions;
+        public List<Dictionary<string, object>> Withdrawals;
         private readonly Dictionary<string, StubFile> _files = new Dictionary<string, StubFile>();
 
         public static Store Load()
@@ -47,6 +49,8 @@ namespace Brimetra.Stub
                 Listings = new[] { "carpooling", "operation", "cabin", "house" }.ToDictionary(k => k, k => Maps(Jx.Get(seed, "listings"), k)),
                 Packages = Maps(seed, "packages"),
                 Orders = Maps(seed, "orders"),
+                Transactions = Maps(seed, "transactions"),
+                Withdrawals = Maps(seed, "withdrawals"),
             };
             s.PutFile("/villa/app-config.json", Encoding.UTF8.GetBytes(Json.Stringify(Jx.Get(seed, "appConfig"))), "application/json");
             var rel = Jx.GetMap(seed, "release");

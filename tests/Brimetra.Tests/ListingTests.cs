@@ -15,7 +15,7 @@ namespace Brimetra.Tests
     public class ListingTests
     {
         private readonly StubFixture _stub;
-        public ListingTests(StubFixture stub) { _stub = stub; Gui.UseUiThread(); }
+        public ListingTests(StubFixture stub) { _stub = stub; }
 
         private List<Dictionary<string, object>> Rows(string kind) => _stub.Server.Store.Listings[kind];
 
@@ -26,7 +26,7 @@ namespace Brimetra.Tests
         }
 
         [Fact]
-        public void ListLoadsFirstPageAndLoadMoreAppends()
+        public void ListLoadsFirstPageAndLoadMoreAppends() => Gui.Run(() =>
         {
             _stub.Login("demo");
             for (int i = 0; i < 11; i++)
@@ -45,10 +45,10 @@ namespace Brimetra.Tests
                 Gui.Pump(() => items.Count == Math.Min(20, total));
                 Assert.Equal(items.Count, items.Select(x => x["id"]).Distinct().Count());
             }
-        }
+        });
 
         [Fact]
-        public void CarpoolDetailJoinsAndQuits()
+        public void CarpoolDetailJoinsAndQuits() => Gui.Run(() =>
         {
             _stub.Login("demo");
             var row = Rows("carpooling").First(x => Jx.Int(x, "id") == 1);
@@ -61,10 +61,10 @@ namespace Brimetra.Tests
                 Click(f, "退出拼车");
                 Gui.Pump(() => Jx.Int(row, "exist") == before);
             }
-        }
+        });
 
         [Fact]
-        public void HouseDetailListsPackagesAndBooks()
+        public void HouseDetailListsPackagesAndBooks() => Gui.Run(() =>
         {
             _stub.Login("demo");
             using (var f = new DetailForm("house", 1))
@@ -81,7 +81,7 @@ namespace Brimetra.Tests
                 var order = _stub.Server.Store.Orders.Last();
                 Assert.Equal((1001, 1, 0, 796.0), (Jx.Int(order, "userId"), Jx.Int(order, "houseId"), Jx.Int(order, "status"), Jx.Dbl(order, "totalPrice")));
             }
-        }
+        });
 
         private static IEnumerable<TextBox> TextBoxes(Control c) =>
             c.Controls.Cast<Control>().SelectMany(x => x is TextBox t ? new[] { t } : TextBoxes(x));
@@ -109,7 +109,7 @@ namespace Brimetra.Tests
         }
 
         [Fact]
-        public void PublishAndEditCarpoolOperationCabin()
+        public void PublishAndEditCarpoolOperationCabin() => Gui.Run(() =>
         {
             _stub.Login("demo");
             var empty = new CarpoolPublishForm(0, false);
@@ -156,10 +156,10 @@ namespace Brimetra.Tests
             });
             Edit(new CabinPublishForm(Jx.Int(cabin, "id"), true), "_topic", "溪边木屋");
             Assert.Equal(("溪边木屋", "王五"), (Jx.Str(cabin, "topic"), Jx.Str(cabin, "name")));
-        }
+        });
 
         [Fact]
-        public void PublishHouseWithRoomPricesAndImageThenEdit()
+        public void PublishHouseWithRoomPricesAndImageThenEdit() => Gui.Run(() =>
         {
             _stub.Login("seller");
             var png = Path.Combine(Path.GetTempPath(), "house-" + Guid.NewGuid().ToString("N") + ".png");
@@ -194,6 +194,6 @@ namespace Brimetra.Tests
             Assert.Equal("溪畔山居", Jx.Str(house, "title"));
             Assert.Equal(Jx.Int(room, "id"), Jx.Int(ListMappers.ParseList(house["rooms_arr"]).Single(), "id"));   // 房间保持原 id
             Assert.Equal(-1, Jx.Int(ListMappers.ParseList(house["images"]).Single(), "roomIndex"));
-        }
+        });
     }
 }

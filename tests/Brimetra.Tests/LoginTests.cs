@@ -11,7 +11,7 @@ namespace Brimetra.Tests
     [Collection("stub")]
     public class LoginTests
     {
-        public LoginTests(StubFixture stub) { Gui.UseUiThread(); }
+        public LoginTests(StubFixture stub) { }
 
         // 替身把验证码打印到控制台：截下来
         private static string SendCode(Action send)
@@ -24,7 +24,7 @@ namespace Brimetra.Tests
         }
 
         [Fact]
-        public void AccountAndMobileLoginWithFormMessages()
+        public void AccountAndMobileLoginWithFormMessages() => Gui.Run(() =>
         {
             using (var f = new LoginForm())
             {
@@ -58,10 +58,10 @@ namespace Brimetra.Tests
                 Assert.Equal(1001, AuthStore.Uid);
                 Assert.NotEqual("", ApiClient.BizToken);
             }
-        }
+        });
 
         [Fact]
-        public void RegisterThenLoginWithNewAccount()
+        public void RegisterThenLoginWithNewAccount() => Gui.Run(() =>
         {
             using (var f = new RegisterForm())
             {
@@ -79,6 +79,6 @@ namespace Brimetra.Tests
             Gui.Pump(() => login.IsCompleted);
             Assert.Equal(0, Jx.Int(login.Result, "code", -1));
             Assert.Equal("新人", AuthStore.NickName);
-        }
+        });
     }
 }

@@ -9,10 +9,10 @@ namespace Brimetra.Tests
     [Collection("stub")]
     public class MapPickerTests
     {
-        public MapPickerTests(StubFixture stub) { Gui.UseUiThread(); }
+        public MapPickerTests(StubFixture stub) { }
 
         [Fact]
-        public void SearchPickAndConfirmReturnsRegionAndCoords()
+        public void SearchPickAndConfirmReturnsRegionAndCoords() => Gui.Run(() =>
         {
             using (var f = new LocationPickerForm(32.30, 105.70))
             {
@@ -31,6 +31,6 @@ namespace Brimetra.Tests
                 Assert.Equal(("四川省", "广元市"), (f.Province, f.City));
                 Assert.Equal(32.3228, f.Lat, 3);
             }
-        }
+        });
     }
 }

@@ -11,10 +11,10 @@ namespace Brimetra.Tests
     public class ShellTests
     {
         private readonly StubFixture _stub;
-        public ShellTests(StubFixture stub) { _stub = stub; Gui.UseUiThread(); }
+        public ShellTests(StubFixture stub) { _stub = stub; }
 
         [Fact]
-        public void NavFromConfigNavigateAndLogout()
+        public void NavFromConfigNavigateAndLogout() => Gui.Run(() =>
         {
             _stub.Login("demo");
             var shell = new AppShell();
@@ -36,6 +36,6 @@ namespace Brimetra.Tests
             Assert.True(shell.LoggedOut);
             Assert.Equal("", ApiClient.BizToken);
             Assert.Null(AuthStore.User);
-        }
+        });
     }
 }

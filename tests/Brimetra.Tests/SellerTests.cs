@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using Brimetra.App;
+using Brimetra.Core;
+using Xunit;
+
+namespace Brimetra.Tests
+{
+    [Collection("stub")]
+    public class SellerTests
+    {
+        private readonly StubFixture _stub;
+        public SellerTests(StubFixture stub) { _stub = stub; }
+
+        private static SellerCenterView Open(Form host)
+        {
+            var view = new SellerCenterView("Villa");
+            host.Controls.Add(view);
+            host.Show();
+            view.LoadAsync();
+            return view;
+        }
+
+        private static void Sub(SellerCenterView view, string title, string build) =>
+            Gui.Call(view, "ShowSub", title, (Action<FlowLayoutPanel>)(p => Gui.Call(view, build, p)));
+
+        private static TextBox Input(Control c) =>
+            c.Controls.Cast<Control>().Select(x => x as TextBox ?? (x is UpDownBase ? null : Input(x))).FirstOrDefault(t => t != null);
+
+        [Fact]
+        public void JoinAsPersonShowsAccount() => Gui.Run(() =>
+        {
+            _stub.Login("guest");
+            using (var host = new Form { Size = new Size(1000, 760) })
+            {
+                var view = Open(host);
+                Gui.Pump(() => Gui.Button(host, "立即入驻") != null);
+                Gui.Button(host, "立即入驻").PerformClick();
+                Gui.Pump(() => Gui.Button(host, "提交入驻申请") != null);
+                var form = Gui.Field<Dictionary<string, string>>(view, "_joinForm");
+                form["companyName"] = "王小旅"; form["creditCode"] = "510802199001010011";
+                form["bankName"] = "农商银行"; form["bankAccount"] = "6200001"; form["bankUser"] = "王小旅";
+                Gui.Button(host, "提交入驻申请").PerformClick();
+                Gui.Pump(() => Gui.Field<bool>(view, "_joined"));
+                var seller = _stub.Server.Store.Sellers.Single(s => Jx.Int(s, "userId") == 1003);
+                Assert.Equal((1, 1, "王小旅"), (Jx.Int(seller, "sellerType"), Jx.Int(seller, "status"), Jx.Str(seller, "companyName")));
+            }
+        });
+
+        [Fact]
+        public void WithdrawEmployeesAndHouseOnOff() => Gui.Run(() =>
+        {
+            _stub.Login("seller");
+            var seller = _stub.Server.Store.Sellers.First(s => Jx.Int(s, "userId") == 1002);
+            double before = Jx.Dbl(seller, "balance");
+            using (var host = new Form { Size = new Size(1000, 760) })
+            {
+                var view = Open(host);
+                Gui.Pump(() => Gui.Field<bool>(view, "_joined"));
+
+                Gui.Call(view, "ShowWithdraw", Gui.Field<object>(view, "_sellerData"));
+                Gui.Pump(() => Gui.Button(host, "提交提现申请") != null);
+                Input(host).Text = (before + 1).ToString();
+                Gui.Button(host, "提交提现申请").PerformClick();
+                Gui.Pump(() => Application.OpenForms.Cast<Form>().Any(f => f.Text == "提现金额不能超过可用余额"));
+                Input(host).Text = "100";
+                Gui.Button(host, "提交提现申请").PerformClick();
+                Gui.Pump(() => Jx.Dbl(seller, "balance") == before - 100);
+                Assert.Contains(_stub.Server.Store.Transactions, t => Jx.Dbl(t, "amount") == -100);
+                Assert.Contains(_stub.Server.Store.Withdrawals, w => Jx.Dbl(w, "amount") == 100);
+
+                var employees = _stub.Server.Store.Employees;
+                Gui.Pump(() => Gui.Button(host, "提交提现申请") == null && !Gui.Field<bool>(view, "_bizLoading"));   // 提现后回到主页
+                Sub(view, "员工管理", "BuildEmployees");
+                Gui.Pump(() => Gui.Button(host, "添加") != null);
+                Input(host).Text = "1001";
+                Gui.Button(host, "添加").PerformClick();
+                Gui.Pump(() => employees.Any(e => Jx.Int(e, "userId") == 1001) && Gui.Button(host, "删除") != null);
+                Gui.Button(host, "删除").PerformClick();
+                Gui.Pump(() => !employees.Any(e => Jx.Int(e, "userId") == 1001));
+
+                var house = _stub.Server.Store.Listings["house"].First(h => Jx.Int(h, "id") == 1);
+                Sub(view, "民宿管理", "BuildMyHouses");
+                Button Toggle(string text) => Buttons(host).FirstOrDefault(b => b.Text == text && Texts(b.Parent.Parent).Contains("七家坡山居小院"));
+                Gui.Pump(() => Toggle("下架") != null);
+                Toggle("下架").PerformClick();
+                Gui.Pump(() => Jx.Int(house, "status") == 2 && Toggle("上架") != null);
+                Toggle("上架").PerformClick();
+                Gui.Pump(() => Jx.Int(house, "status") == 1);
+            }
+        });
+
+        [Fact]
+        public void PackageCreateEditOffSaleDelete() => Gui.Run(() =>
+        {
+            _stub.Login("seller");
+            var packages = _stub.Server.Store.Packages;
+            var f = new PackageEditForm(1, null);
+            f.Show();
+            Gui.Pump(() => Gui.Button(f, "保存") != null);
+            Gui.Field<TextBox>(f, "_title").Text = "冬日围炉";
+            Gui.Field<TextBox>(f, "_price").Text = "299";
+            Gui.Field<DateTimePicker>(f, "_startDate").Checked = true;
+            Gui.Field<DateTimePicker>(f, "_endDate").Checked = true;
+            Gui.Button(f, "保存").PerformClick();
+            Gui.Pump(() => packages.Any(p => Jx.Str(p, "title") == "冬日围炉"));
+            var pkg = packages.Single(p => Jx.Str(p, "title") == "冬日围炉");
+
+            var e = new PackageEditForm(1, new Dictionary<string, object>(pkg));
+            e.Show();
+            Gui.Pump(() => Gui.Button(e, "保存") != null);
+            Gui.Field<TextBox>(e, "_title").Text = "冬日围炉夜话";
+            Gui.Button(e, "保存").PerformClick();
+            Gui.Pump(() => Jx.Str(pkg, "title") == "冬日围炉夜话");
+
+            using (var m = new PackageManageForm(1))
+            {
+                m.Show();
+                Gui.Pump(() => Gui.Button(m, "下架") != null && Texts(m).Contains("冬日围炉夜话"));
+                Button On(string text) => Buttons(m).First(b => b.Text == text && Texts(b.Parent.Parent).Contains("冬日围炉夜话"));   // 按钮行在套餐卡片里
+                On("下架").PerformClick();
+                Gui.Pump(() => Jx.Int(pkg, "status") == 2);
+                using (var d = new DetailForm("house", 1))
+                {
+                    d.Show();
+                    Gui.Pump(() => Gui.Button(d, "提交预订") != null);
+                    Assert.DoesNotContain(Gui.Field<List<Dictionary<string, object>>>(d, "_packages"), p => Jx.Str(p, "title") == "冬日围炉夜话");
+                }
+                Gui.Pump(() => Buttons(m).Any(b => b.Text == "上架"));
+                Gui.ConfirmNext();
+                On("删除").PerformClick();
+                Gui.Pump(() => !packages.Contains(pkg));
+            }
+        });
+
+        private static IEnumerable<Button> Buttons(Control c) =>
+            c.Controls.Cast<Control>().SelectMany(x => (x is Button b ? new[] { b } : new Button[0]).Concat(Buttons(x)));
+
+        private static IEnumerable<string> Texts(Control c) =>
+            c.Controls.Cast<Control>().SelectMany(x => new[] { x.Text }.Concat(Texts(x)));
+    }
+}
