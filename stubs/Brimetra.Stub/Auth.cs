@@ -12,8 +12,8 @@ namespace Brimetra.Stub
     {
         public const long TokenLifeSecs = 7 * 86400;
         private readonly StubServer _server;
-        private readonly byte[] _secret = Guid.NewGuid().ToByteArray();
-        private readonly Dictionary<string, string> _appTokens = new Dictionary<string, string>();   // token → app_id
+        // 固定的本机密钥：替身重启后，应用已缓存的 token 仍然有效
+        private readonly byte[] _secret = Encoding.UTF8.GetBytes("brimetra-stub-local-secret");
 
         public Auth(StubServer server)
         {
@@ -86,9 +86,9 @@ namespace Brimetra.Stub
         {
             var appId = r.Str("app_id");
             if (!_server.Store.Apps.Contains(appId)) throw new ApiError("未知应用：" + appId, 403);
-            var token = Guid.NewGuid().ToString("N");
-            lock (_appTokens) _appTokens[token] = appId;
-            return new Dictionary<string, object> { { "token", token }, { "expire", Now() + 7200 } };
+            long exp = Now() + 7200;
+            string body = B64(Encoding.UTF8.GetBytes(Json.Stringify(new Dictionary<string, object> { { "app", appId }, { "exp", exp } })));
+            return new Dictionary<string, object> { { "token", body + "." + Sign(body) }, { "expire", exp } };
         }
 
         /// <summary>X-App-Token 必须是发给 X-App-Id 这个应用的。</summary>
@@ -99,7 +99,10 @@ namespace Brimetra.Stub
 
         public bool AppOk(string appId, string token)
         {
-            lock (_appTokens) return _appTokens.TryGetValue(token ?? "", out var issued) && issued == appId;
+            var seg = (token ?? "").Split('.');
+            if (seg.Length != 2 || Sign(seg[0]) != seg[1]) return false;
+            var payload = Jx.Map(Json.Parse(Encoding.UTF8.GetString(Unb64(seg[0]))));
+            return Jx.Str(payload, "app") == appId && Jx.Long(payload, "exp") > Now();
         }
 
         private object LoginSystem(Req r)
