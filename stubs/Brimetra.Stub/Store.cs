@@ -30,6 +30,8 @@ namespace Brimetra.Stub
         public List<Dictionary<string, object>> Orders;
         public List<Dictionary<string, object>> Transactions;
         public List<Dictionary<string, object>> Withdrawals;
+        public List<Dictionary<string, object>> Conversations = new List<Dictionary<string, object>>();
+        public List<Dictionary<string, object>> Messages = new List<Dictionary<string, object>>();
         private readonly Dictionary<string, StubFile> _files = new Dictionary<string, StubFile>();
 
         public static Store Load()

@@ -39,6 +39,7 @@ namespace Brimetra.Stub
             SellerApi.Register(this);
             ListingApi.Register(this);
             VillaApi.Register(this);
+            ChatApi.Register(this);
         }
 
         /// <summary>登记一个返回信封的接口；处理函数返回 data。</summary>

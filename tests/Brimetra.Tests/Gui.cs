@@ -50,6 +50,9 @@ namespace Brimetra.Tests
             Assert.True(cond());
         }
 
+        /// <summary>在界面线程上等一个异步方法（抽着消息等，不会卡死续体）。</summary>
+        public static T Await<T>(System.Threading.Tasks.Task<T> t) { Pump(() => t.IsCompleted); return t.Result; }
+
         public static T Field<T>(object o, string name) =>
             (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 

@@ -164,6 +164,7 @@ namespace Brimetra.App
         {
             SseClient.Stop();
             AuthStore.Clear();
+            MessageStore.Instance.Clear();
             if (_inst == null) return;
             _inst.LoggedOut = true;
             _inst.Close();

@@ -69,7 +69,7 @@ namespace Brimetra.App
         }
 
         public static bool Confirm(string msg, string title) =>
-            MessageBox.Show(Main, msg, title, MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK;
+            MessageBox.Show(Main != null && !Main.IsDisposed ? Main : null, msg, title, MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK;
 
         /// <summary>切回界面线程执行（无窗口时直接执行）。</summary>
         public static void Post(Action action)

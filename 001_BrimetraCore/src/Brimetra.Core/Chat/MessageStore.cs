@@ -113,6 +113,13 @@ namespace Brimetra.Core
             Raise();
         }
 
+        /// <summary>退出登录：丢掉上一位用户的会话与消息。</summary>
+        public void Clear()
+        {
+            lock (_gate) { _sessions.Clear(); _messages.Clear(); _active = null; _sessionPage = 0; }
+            Raise();
+        }
+
         public void SetActiveSession(ChatSession s)
         {
             _active = s;

@@ -1,0 +1,143 @@
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Windows.Forms;
+using Brimetra.App;
+using Brimetra.Core;
+using Xunit;
+
+namespace Brimetra.Tests
+{
+    [Collection("stub")]
+    public class ChatTests
+    {
+        private readonly StubFixture _stub;
+        public ChatTests(StubFixture stub) { _stub = stub; }
+
+        /// <summary>以另一位用户（另一台客户端）经替身发消息。</summary>
+        private void SendAs(int uid, string ct, int cid, string text)
+        {
+            var req = new HttpRequestMessage(HttpMethod.Post, _stub.Server.BaseUrl + "/cs/message/send")
+            {
+                Content = new StringContent(Json.Stringify(new Dictionary<string, object> { { "channel_type", ct }, { "channel_id", cid }, { "content", text } }), Encoding.UTF8, "application/json")
+            };
+            req.Headers.Add("token", _stub.Server.Auth.Issue(uid));
+            req.Headers.Add("X-App-Id", AppConst.AppId);
+            req.Headers.Add("X-App-Token", AppTokenStore.EnsureAsync().Result);
+            Assert.Contains("\"code\":0", Http.Api.SendAsync(req).Result.Content.ReadAsStringAsync().Result);
+        }
+
+        private void Connect(string account)
+        {
+            _stub.Login(account);
+            bool connected = false;
+            System.Action<string, object> onEvent = (type, data) => { if (type == "connect") connected = true; };
+            SseClient.Event += onEvent;
+            SseClient.SetEnabled(true, false);
+            SseClient.Start();
+            Gui.Pump(() => connected);   // 等这一次连上（重连要几秒）
+            SseClient.Event -= onEvent;
+        }
+
+        [Fact]
+        public void PushedMessageCountsUnreadThenHistoryPagesAndPinOrder() => Gui.Run(() =>
+        {
+            Connect("demo");
+            try
+            {
+                var store = MessageStore.Instance;
+                SendAs(1003, "user", 1001, "梨园还有空房吗？");
+                ChatSession s = null;
+                Gui.Pump(() => (s = store.FindSession("user", 1003)) != null && s.Unread == 1
+                    && store.MessagesForChat(s).Any(m => m.Content == "梨园还有空房吗？" && !m.Mine));
+                Assert.Equal((1003, "旅人小王"), (s.CounterpartUid, s.CounterpartName));
+
+                Assert.True(Gui.Await(store.SendText(s, "有的，周末可订")));
+                Assert.Contains(store.MessagesForChat(s), m => m.Content == "有的，周末可订" && m.Mine);
+
+                System.Threading.Thread.Sleep(1100);   // 消息时间精确到秒
+                var cs = store.EnsureSession("cs", 0, "平台客服", "", "平台客服");
+                Assert.True(Gui.Await(store.SendText(cs, "发票怎么开？")));
+                Assert.Same(cs, store.Sessions()[0]);   // 最新消息在前
+                store.TogglePin(s);
+                Assert.Same(s, store.Sessions()[0]);    // 置顶优先
+                store.TogglePin(s);
+
+                for (int i = 0; i < 20; i++) SendAs(1003, "user", 1001, "第" + i + "条");   // 共 22 条：两页
+                using (var host = new Form { Size = new Size(1100, 700) })
+                {
+                    var view = new MessageView();
+                    host.Controls.Add(view);
+                    host.Show();
+                    var load = view.LoadAsync();
+                    Gui.Pump(() => load.IsCompleted);
+                    Gui.Call(view, "SelectSession", s);
+                    Gui.Pump(() => Gui.Field<int>(view, "_historyPage") == 1 && Gui.Field<bool>(view, "_hasMoreHistory"));
+                    Gui.Call(view, "LoadHistory", true);
+                    Gui.Pump(() => Gui.Field<int>(view, "_historyPage") == 2 && !Gui.Field<bool>(view, "_hasMoreHistory"));
+                    Assert.Equal(0, s.Unread);   // 打开即已读
+                    SendAs(1003, "user", 1001, "好的");
+                    Gui.Pump(() => store.MessagesForChat(s).Any(m => m.Content == "好的"));
+                    Assert.Equal(0, s.Unread);   // 当前会话不计未读
+                }
+            }
+            finally { SseClient.Stop(); }
+        });
+
+        [Fact]
+        public void ChatWindowSendsAndRendersReply() => Gui.Run(() =>
+        {
+            Connect("demo");
+            try
+            {
+                var s = MessageStore.Instance.EnsureSession("seller", 1, "卖家", "", "");
+                var adopt = MessageStore.Instance.AdoptSessionId("seller", 1);
+                Gui.Pump(() => adopt.IsCompleted);
+                using (var f = new ChatForm(s))
+                {
+                    f.Show();
+                    Gui.Field<TextBox>(f, "_input").Text = "想订周六";
+                    Gui.Button(f, "发送").PerformClick();
+                    Gui.Pump(() => _stub.Server.Store.Messages.Any(m => Jx.Str(m, "content") == "想订周六" && Jx.Int(m, "session_id") == s.Id));
+                    SendAs(1002, "user", 1001, "周六可以");
+                    var list = Gui.Field<FlowLayoutPanel>(f, "_list");
+                    Gui.Pump(() => Texts(list).Contains("周六可以") && Texts(list).Contains("想订周六"));
+                }
+            }
+            finally { SseClient.Stop(); }
+        });
+
+        [Fact]
+        public void ContactCardOpensServiceSessionThatReachesKefu() => Gui.Run(() =>
+        {
+            AppShell.Logout();   // 换人登录：上一位的会话清掉
+            _stub.Login("guest");
+            var shell = new AppShell();
+            shell.Show();
+            try
+            {
+                var content = Gui.Field<Panel>(shell, "_content");
+                AppShell.Navigate("customerservice");
+                Gui.Pump(() => content.Controls.OfType<CustomerServiceView>().Any());
+                var card = Labels(content).First(l => l.Text == "在线咨询，为您解答疑问");
+                typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(card, new object[] { System.EventArgs.Empty });
+                MessageView view = null;
+                Gui.Pump(() => (view = content.Controls.OfType<MessageView>().FirstOrDefault()) != null && Gui.Field<ChatSession>(view, "_active")?.ChannelType == "cs");
+                Gui.Field<TextBox>(view, "_input").Text = "请问怎么入驻？";
+                Gui.Call(view, "Send");
+                var conv = _stub.Server.Store.Conversations;
+                Gui.Pump(() => _stub.Server.Store.Messages.Any(m => Jx.Str(m, "content") == "请问怎么入驻？"
+                    && conv.Any(c => Jx.Int(c, "id") == Jx.Int(m, "session_id") && Jx.Int(c, "peer_uid") == 1 && Jx.Int(c, "user_id") == 1003)));
+            }
+            finally { AppShell.Logout(); shell.Close(); }
+        });
+
+        private static IEnumerable<string> Texts(Control c) =>
+            c.Controls.Cast<Control>().SelectMany(x => new[] { x.Text }.Concat(Texts(x)));
+
+        private static IEnumerable<Label> Labels(Control c) =>
+            c.Controls.Cast<Control>().SelectMany(x => (x is Label l ? new[] { l } : new Label[0]).Concat(Labels(x)));
+    }
+}
