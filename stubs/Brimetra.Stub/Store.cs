@@ -30,6 +30,7 @@ namespace Brimetra.Stub
         public List<Dictionary<string, object>> Orders;
         public List<Dictionary<string, object>> Transactions;
         public List<Dictionary<string, object>> Withdrawals;
+        public List<Dictionary<string, object>> Trusts;
         public List<Dictionary<string, object>> Conversations = new List<Dictionary<string, object>>();
         public List<Dictionary<string, object>> Messages = new List<Dictionary<string, object>>();
         private readonly Dictionary<string, StubFile> _files = new Dictionary<string, StubFile>();
@@ -53,6 +54,7 @@ namespace Brimetra.Stub
                 Orders = Maps(seed, "orders"),
                 Transactions = Maps(seed, "transactions"),
                 Withdrawals = Maps(seed, "withdrawals"),
+                Trusts = Maps(seed, "trusts"),
             };
             s.PutFile("/villa/app-config.json", Encoding.UTF8.GetBytes(Json.Stringify(Jx.Get(seed, "appConfig"))), "application/json");
             var rel = Jx.GetMap(seed, "release");

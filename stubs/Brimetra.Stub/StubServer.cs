@@ -40,6 +40,7 @@ namespace Brimetra.Stub
             ListingApi.Register(this);
             VillaApi.Register(this);
             ChatApi.Register(this);
+            TrustApi.Register(this);
         }
 
         /// <summary>登记一个返回信封的接口；处理函数返回 data。</summary>

@@ -13,7 +13,7 @@ namespace Brimetra.Tests
         public RemoteConfigTests(StubFixture stub) { _stub = stub; }
 
         // 模拟再次启动：清掉「已在加载」标记后走 Init，并等这次拉取结束
-        private static Task Fetch()
+        internal static Task Fetch()
         {
             var f = typeof(RemoteConfig).GetField("_loading", BindingFlags.NonPublic | BindingFlags.Static);
             f.SetValue(null, null);

@@ -65,7 +65,7 @@ namespace Brimetra.App
             card.Controls.Add(new Label { Text = "缓存与数据", Font = Theme.FBold, ForeColor = Theme.Text, AutoSize = true, Location = new Point(24, 196), BackColor = Color.Transparent });
             var btnCache = Ui.GhostButton("清理配置缓存", (_, __) =>
             {
-                LocalStore.Remove("appConfig"); LocalStore.Remove("appToken"); LocalStore.Remove("appConfigLm");
+                LocalStore.Remove("remoteConfig"); LocalStore.Remove("appToken"); LocalStore.Remove("remoteConfig.lm"); LocalStore.Remove("remoteConfig.sig");
                 Ui.Toast("\u5DF2\u6E05\u7406\u914D\u7F6E\u7F13\u5B58");
             }, 130);
             btnCache.Location = new Point(26, 222);
