@@ -86,11 +86,12 @@ namespace Brimetra.Stub
             fields.Remove("id");
             fields.Remove("user");
             Dictionary<string, object> seller = null;
+            var delimg = new List<string>();
             if (kind == "house")
             {
                 seller = SellerApi.SellerOf(store, uid, "Villa");
                 if (seller == null || Jx.Int(seller, "status") != 1) throw new ApiError("请先入驻民宿卖家并通过审核");
-                HouseFields(r, fields);
+                delimg = HouseFields(fields);
             }
             else if (kind == "carpooling" && r.Int("provide") <= 0) throw new ApiError("请填写提供的座位数");
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -113,30 +114,39 @@ namespace Brimetra.Stub
                     if (kind == "carpooling" && r.Int("provide") < Jx.Int(row, "exist")) throw new ApiError("座位数不能少于已加入人数");
                 }
                 foreach (var kv in fields) row[kv.Key] = kv.Value;
+                foreach (var url in delimg) store.RemoveFile(url);
                 row["updatedAt"] = now;
                 return new Dictionary<string, object> { { "id", row["id"] } };
             }
         }
 
-        // 房屋：JSON 文本字段还原成对象；房间补 id；delimg 里的文件删掉
-        private static void HouseFields(Req r, Dictionary<string, object> f)
+        // 房屋：媒体与 JSON 文本字段还原；房间补 id；返回待删文件
+        private static List<string> HouseFields(Dictionary<string, object> f)
         {
-            foreach (var key in new[] { "price", "facilities", "services", "images" })
-                if (f.TryGetValue(key, out var v) && v is string text) f[key] = Json.Parse(text);
+            var delimg = MediaFields(f, "price", "facilities", "services", "images");
             if (!Items(f["images"]).Any()) throw new ApiError("请至少上传 1 张房源图片");
             var rooms = Items(Jx.Get(f, "rooms_arr")).Select(x => new Dictionary<string, object>(Jx.Map(x))).ToList();
             int next = 1;
             foreach (var room in rooms) next = Math.Max(next, Jx.Int(room, "id") + 1);
             foreach (var room in rooms) if (Jx.Int(room, "id") == 0) room["id"] = next++;
             f["rooms_arr"] = rooms;
-            foreach (var url in Items(f.ContainsKey("delimg") ? f["delimg"] : null)) r.Server.Store.RemoveFile(Jx.ToStr(url));
+            return delimg;
+        }
+
+        /// <summary>JSON 文本字段还原成对象，取出 delimg（确认归属后再删文件）。</summary>
+        public static List<string> MediaFields(Dictionary<string, object> f, params string[] keys)
+        {
+            foreach (var key in keys)
+                if (f.TryGetValue(key, out var v) && v is string text) f[key] = Json.Parse(text);
+            var delimg = Items(f.ContainsKey("delimg") ? f["delimg"] : null).Select(x => Jx.ToStr(x)).ToList();
             f.Remove("delimg");
+            return delimg;
         }
 
         /// <summary>JSON 数组 → 元素；其它（含字符串）→ 空。</summary>
         public static IEnumerable<object> Items(object raw) => raw is string ? Enumerable.Empty<object>() : (raw as System.Collections.IEnumerable)?.Cast<object>() ?? Enumerable.Empty<object>();
 
-        private static Dictionary<string, object> OwnHouse(Req r, Dictionary<string, object> house)
+        public static Dictionary<string, object> OwnHouse(Req r, Dictionary<string, object> house)
         {
             var seller = SellerApi.SellerOf(r.Server.Store, Jx.Int(r.User, "id"), "Villa");
             if (seller == null || Jx.Int(seller, "id") != Jx.Int(house, "sellerId")) throw new ApiError("只能管理自己的房屋");

@@ -106,13 +106,7 @@ namespace Brimetra.Stub
             return o;
         }
 
-        private static Dictionary<string, object> OwnHouse(Req r, int houseId)
-        {
-            var seller = SellerApi.SellerOf(r.Server.Store, Jx.Int(r.User, "id"), "Villa");
-            var house = ListingApi.Find(r.Server.Store, "house", houseId);
-            if (seller == null || Jx.Int(seller, "id") != Jx.Int(house, "sellerId")) throw new ApiError("只能管理自己房屋的套餐");
-            return house;
-        }
+        private static Dictionary<string, object> OwnHouse(Req r, int houseId) => ListingApi.OwnHouse(r, ListingApi.Find(r.Server.Store, "house", houseId));
 
         private static Dictionary<string, object> OwnPackage(Req r)
         {
@@ -129,13 +123,11 @@ namespace Brimetra.Stub
             if (r.Dbl("price") < 0) throw new ApiError("请填写正确的价格");
             var fields = new Dictionary<string, object>(r.Body);
             fields.Remove("id");
-            foreach (var key in new[] { "facilities", "services", "images" })
-                if (fields.TryGetValue(key, out var v) && v is string text) fields[key] = Json.Parse(text);
-            foreach (var url in ListingApi.Items(fields.ContainsKey("delimg") ? fields["delimg"] : null)) store.RemoveFile(Jx.ToStr(url));
-            fields.Remove("delimg");
+            var delimg = ListingApi.MediaFields(fields, "facilities", "services", "images");
             lock (store.Gate)
             {
                 OwnHouse(r, pkg == null ? r.Int("house_id") : Jx.Int(pkg, "house_id"));
+                foreach (var url in delimg) store.RemoveFile(url);
                 if (pkg == null)
                 {
                     pkg = new Dictionary<string, object> { { "id", Store.NextId(store.Packages) }, { "status", 1 } };

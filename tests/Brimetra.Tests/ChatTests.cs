@@ -32,13 +32,7 @@ namespace Brimetra.Tests
         private void Connect(string account)
         {
             _stub.Login(account);
-            bool connected = false;
-            System.Action<string, object> onEvent = (type, data) => { if (type == "connect") connected = true; };
-            SseClient.Event += onEvent;
-            SseClient.SetEnabled(true, false);
-            SseClient.Start();
-            Gui.Pump(() => connected);   // 等这一次连上（重连要几秒）
-            SseClient.Event -= onEvent;
+            Gui.StartSse();
         }
 
         [Fact]
@@ -103,7 +97,7 @@ namespace Brimetra.Tests
                     Gui.Pump(() => _stub.Server.Store.Messages.Any(m => Jx.Str(m, "content") == "想订周六" && Jx.Int(m, "session_id") == s.Id));
                     SendAs(1002, "user", 1001, "周六可以");
                     var list = Gui.Field<FlowLayoutPanel>(f, "_list");
-                    Gui.Pump(() => Texts(list).Contains("周六可以") && Texts(list).Contains("想订周六"));
+                    Gui.Pump(() => Gui.Texts(list).Contains("周六可以") && Gui.Texts(list).Contains("想订周六"));
                 }
             }
             finally { SseClient.Stop(); }
@@ -121,7 +115,7 @@ namespace Brimetra.Tests
                 var content = Gui.Field<Panel>(shell, "_content");
                 AppShell.Navigate("customerservice");
                 Gui.Pump(() => content.Controls.OfType<CustomerServiceView>().Any());
-                var card = Labels(content).First(l => l.Text == "在线咨询，为您解答疑问");
+                var card = Gui.All(content).OfType<Label>().First(l => l.Text == "在线咨询，为您解答疑问");
                 typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(card, new object[] { System.EventArgs.Empty });
                 MessageView view = null;
                 Gui.Pump(() => (view = content.Controls.OfType<MessageView>().FirstOrDefault()) != null && Gui.Field<ChatSession>(view, "_active")?.ChannelType == "cs");
@@ -133,11 +127,5 @@ namespace Brimetra.Tests
             }
             finally { AppShell.Logout(); shell.Close(); }
         });
-
-        private static IEnumerable<string> Texts(Control c) =>
-            c.Controls.Cast<Control>().SelectMany(x => new[] { x.Text }.Concat(Texts(x)));
-
-        private static IEnumerable<Label> Labels(Control c) =>
-            c.Controls.Cast<Control>().SelectMany(x => (x is Label l ? new[] { l } : new Label[0]).Concat(Labels(x)));
     }
 }

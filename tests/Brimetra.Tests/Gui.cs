@@ -74,7 +74,24 @@ namespace Brimetra.Tests
             t.Start();
         }
 
-        public static Button Button(Control root, string text) =>
-            root.Controls.Cast<Control>().Select(c => c as Button != null && c.Text == text ? (Button)c : Button(c, text)).FirstOrDefault(b => b != null);
+        /// <summary>控件树里的全部后代（先序）。</summary>
+        public static System.Collections.Generic.IEnumerable<Control> All(Control root) =>
+            root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+        public static System.Collections.Generic.IEnumerable<string> Texts(Control root) => All(root).Select(c => c.Text);
+
+        public static Button Button(Control root, string text) => All(root).OfType<Button>().FirstOrDefault(b => b.Text == text);
+
+        /// <summary>启动 SseClient，等这一次 connect 事件（Stop 后重连要几秒）。</summary>
+        public static void StartSse()
+        {
+            bool connected = false;
+            Action<string, object> onEvent = (type, data) => { if (type == "connect") connected = true; };
+            Brimetra.Core.SseClient.Event += onEvent;
+            Brimetra.Core.SseClient.SetEnabled(true, false);
+            Brimetra.Core.SseClient.Start();
+            Pump(() => connected);
+            Brimetra.Core.SseClient.Event -= onEvent;
+        }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
@@ -73,7 +72,7 @@ namespace Brimetra.Tests
                 Gui.Pump(() => Gui.Button(f, "提交预订") != null);
                 var packages = Gui.Field<List<Dictionary<string, object>>>(f, "_packages");
                 Assert.Equal(new[] { "山居两日套餐" }, packages.Select(p => Jx.Str(p, "title")));
-                var inputs = TextBoxes(f).Where(t => !(t.Parent is UpDownBase)).ToList();   // 联系人、电话、总价、备注
+                var inputs = Gui.All(f).OfType<TextBox>().Where(t => !(t.Parent is UpDownBase)).ToList();   // 联系人、电话、总价、备注
                 inputs[0].Text = "演示用户"; inputs[1].Text = "13800000001"; inputs[2].Text = "796";
                 int count = _stub.Server.Store.Orders.Count;
                 Gui.Button(f, "提交预订").PerformClick();
@@ -82,9 +81,6 @@ namespace Brimetra.Tests
                 Assert.Equal((1001, 1, 0, 796.0), (Jx.Int(order, "userId"), Jx.Int(order, "houseId"), Jx.Int(order, "status"), Jx.Dbl(order, "totalPrice")));
             }
         });
-
-        private static IEnumerable<TextBox> TextBoxes(Control c) =>
-            c.Controls.Cast<Control>().SelectMany(x => x is TextBox t ? new[] { t } : TextBoxes(x));
 
         /// <summary>填好表单点发布，等表单关闭；返回新建的行。</summary>
         private Dictionary<string, object> Publish(Form f, string kind, Action fill)
@@ -179,10 +175,9 @@ namespace Brimetra.Tests
                 typeof(HousePublishForm).GetField("_lng", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(f, 105.8);
                 Gui.Field<Dictionary<string, TextBox>>(f, "_priceCtrls")["week"].Text = "1500";
                 Gui.Field<Dictionary<string, TextBox>>(f, "_priceCtrls")["day"].Text = "260";
-                var pics = Gui.Field<object>(f, "_houseImages");
-                pics.GetType().GetMethod("Add").Invoke(pics, new object[] { url });
+                Gui.Field<HouseImagePicker>(f, "_houseImages").Add(url);
                 Click(f, "+ 添加房间");
-                Gui.Field<TextBox>(Gui.Field<IList>(f, "_rooms")[0], "_name").Text = "西厢房";
+                Gui.Field<TextBox>(Gui.Field<List<HouseRoomEditor>>(f, "_rooms")[0], "_name").Text = "西厢房";
             });
             Assert.Equal(0, Jx.Int(house, "status"));   // 待审核
             var mapped = ListMappers.MapHouse(house);

@@ -63,7 +63,7 @@ namespace Brimetra.Tests
             {
                 f.Show();
                 Gui.Pump(() => Gui.Button(f, "取消订单") != null);
-                var texts = Texts(f).ToList();
+                var texts = Gui.Texts(f).ToList();
                 Assert.Contains("2027-01-02", string.Join("|", texts));
                 Assert.Contains("七家坡村道1号", texts);
                 Gui.ConfirmNext();
@@ -73,8 +73,5 @@ namespace Brimetra.Tests
                 Assert.Null(Gui.Button(f, "取消订单"));
             }
         });
-
-        private static IEnumerable<string> Texts(Control c) =>
-            c.Controls.Cast<Control>().SelectMany(x => (x is Label ? new[] { x.Text } : new string[0]).Concat(Texts(x)));
     }
 }

@@ -84,7 +84,7 @@ namespace Brimetra.Tests
 
                 var house = _stub.Server.Store.Listings["house"].First(h => Jx.Int(h, "id") == 1);
                 Sub(view, "民宿管理", "BuildMyHouses");
-                Button Toggle(string text) => Buttons(host).FirstOrDefault(b => b.Text == text && Texts(b.Parent.Parent).Contains("七家坡山居小院"));
+                Button Toggle(string text) => Gui.All(host).OfType<Button>().FirstOrDefault(b => b.Text == text && Gui.Texts(b.Parent.Parent).Contains("七家坡山居小院"));
                 Gui.Pump(() => Toggle("下架") != null);
                 Toggle("下架").PerformClick();
                 Gui.Pump(() => Jx.Int(house, "status") == 2 && Toggle("上架") != null);
@@ -119,8 +119,8 @@ namespace Brimetra.Tests
             using (var m = new PackageManageForm(1))
             {
                 m.Show();
-                Gui.Pump(() => Gui.Button(m, "下架") != null && Texts(m).Contains("冬日围炉夜话"));
-                Button On(string text) => Buttons(m).First(b => b.Text == text && Texts(b.Parent.Parent).Contains("冬日围炉夜话"));   // 按钮行在套餐卡片里
+                Gui.Pump(() => Gui.Button(m, "下架") != null && Gui.Texts(m).Contains("冬日围炉夜话"));
+                Button On(string text) => Gui.All(m).OfType<Button>().First(b => b.Text == text && Gui.Texts(b.Parent.Parent).Contains("冬日围炉夜话"));   // 按钮行在套餐卡片里
                 On("下架").PerformClick();
                 Gui.Pump(() => Jx.Int(pkg, "status") == 2);
                 using (var d = new DetailForm("house", 1))
@@ -129,17 +129,11 @@ namespace Brimetra.Tests
                     Gui.Pump(() => Gui.Button(d, "提交预订") != null);
                     Assert.DoesNotContain(Gui.Field<List<Dictionary<string, object>>>(d, "_packages"), p => Jx.Str(p, "title") == "冬日围炉夜话");
                 }
-                Gui.Pump(() => Buttons(m).Any(b => b.Text == "上架"));
+                Gui.Pump(() => Gui.All(m).OfType<Button>().Any(b => b.Text == "上架"));
                 Gui.ConfirmNext();
                 On("删除").PerformClick();
                 Gui.Pump(() => !packages.Contains(pkg));
             }
         });
-
-        private static IEnumerable<Button> Buttons(Control c) =>
-            c.Controls.Cast<Control>().SelectMany(x => (x is Button b ? new[] { b } : new Button[0]).Concat(Buttons(x)));
-
-        private static IEnumerable<string> Texts(Control c) =>
-            c.Controls.Cast<Control>().SelectMany(x => new[] { x.Text }.Concat(Texts(x)));
     }
 }

@@ -25,8 +25,6 @@ namespace Brimetra.Tests
             return host;
         }
 
-        private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
-
         [Fact]
         public void ClearCacheDropsRemoteConfigCopyAndRealtimeToggleStopsSse() => Gui.Run(() =>
         {
@@ -35,13 +33,7 @@ namespace Brimetra.Tests
             var first = RemoteConfigTests.Fetch();
             Gui.Pump(() => first.IsCompleted);
             Assert.NotEqual("", LocalStore.GetStr("remoteConfig.sig", ""));
-            bool connected = false;
-            Action<string, object> onEvent = (type, data) => { if (type == "connect") connected = true; };
-            SseClient.Event += onEvent;
-            SseClient.SetEnabled(true, false);
-            SseClient.Start();
-            Gui.Pump(() => connected);
-            SseClient.Event -= onEvent;
+            Gui.StartSse();
 
             using (var host = Host(new SettingsView()))
             {
@@ -51,10 +43,10 @@ namespace Brimetra.Tests
                 Gui.Pump(() => fetch.IsCompleted);
                 Assert.NotEqual("", LocalStore.GetStr("remoteConfig.sig", ""));   // 下一次拉取重新写入
 
-                var realtime = All(host).OfType<CheckBox>().First(c => c.Text.Contains("SSE"));
+                var realtime = Gui.All(host).OfType<CheckBox>().First(c => c.Text.Contains("SSE"));
                 realtime.Checked = false;
                 Assert.Equal((SseStatus.Idle, false), (SseClient.Status, SseClient.Enabled));
-                var voice = All(host).OfType<CheckBox>().First(c => c != realtime);
+                var voice = Gui.All(host).OfType<CheckBox>().First(c => c != realtime);
                 bool before = Notifier.Enabled;
                 voice.Checked = !voice.Checked;
                 Assert.Equal(!before, Notifier.Enabled);
@@ -70,7 +62,7 @@ namespace Brimetra.Tests
             _stub.Login("seller");
             using (var host = Host(new ProfileView()))
             {
-                var label = All(host).OfType<Label>().First(l => l.Text.StartsWith("实名认证"));
+                var label = Gui.All(host).OfType<Label>().First(l => l.Text.StartsWith("实名认证"));
                 Gui.Pump(() => label.Text == "实名认证：已实名");
                 Assert.Equal("李山居", Jx.Str(AuthStore.User, "realName"));
             }
@@ -81,8 +73,8 @@ namespace Brimetra.Tests
         {
             using (var host = Host(new MobileView()))
             {
-                Assert.Equal(3, All(host).OfType<CardPanel>().Count());
-                Assert.All(All(host).OfType<PictureBox>(), p => Assert.Null(p.Image));
+                Assert.Equal(3, Gui.All(host).OfType<CardPanel>().Count());
+                Assert.All(Gui.All(host).OfType<PictureBox>(), p => Assert.Null(p.Image));
             }
         });
     }
