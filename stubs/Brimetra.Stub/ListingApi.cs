@@ -94,6 +94,7 @@ namespace Brimetra.Stub
                 delimg = HouseFields(fields);
             }
             else if (kind == "carpooling" && r.Int("provide") <= 0) throw new ApiError("请填写提供的座位数");
+            if (fields.ContainsKey("outlay")) fields["outlay"] = r.Dbl("outlay");   // 费用存数值，空即 0
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             lock (store.Gate)
             {

@@ -75,6 +75,7 @@ namespace Brimetra.Stub
         private void Handle(HttpListenerContext ctx)
         {
             string path = ctx.Request.Url.AbsolutePath;
+            ctx.Response.KeepAlive = false;   // 答完即关连接：客户端不会复用已被监听端丢掉的空闲连接
             Req req = null;
             try
             {

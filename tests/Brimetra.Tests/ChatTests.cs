@@ -75,6 +75,7 @@ namespace Brimetra.Tests
                     SendAs(1003, "user", 1001, "好的");
                     Gui.Pump(() => store.MessagesForChat(s).Any(m => m.Content == "好的"));
                     Assert.Equal(0, s.Unread);   // 当前会话不计未读
+                    Gui.Pump(() => _stub.Read(st => Jx.Int(st.Conversations.First(c => Jx.Int(c, "id") == s.Id), "unread_1001")) == 0);   // 服务端也已读
                 }
             }
             finally { SseClient.Stop(); }
@@ -83,7 +84,10 @@ namespace Brimetra.Tests
         [Fact]
         public void ChatWindowSendsAndRendersReply() => Gui.Run(() =>
         {
-            Connect("demo");
+            _stub.Login("demo");
+            Gui.Await(ApiClient.PostAsync("/cs/session/open", new Dictionary<string, object> { { "channel_type", "seller" }, { "channel_id", 1 } }));
+            SendAs(1002, "user", 1001, "欢迎咨询");   // 打开聊天窗之前的消息，本机未收到推送
+            Gui.StartSse();
             try
             {
                 var s = MessageStore.Instance.EnsureSession("seller", 1, "卖家", "", "");
@@ -94,10 +98,10 @@ namespace Brimetra.Tests
                     f.Show();
                     Gui.Field<TextBox>(f, "_input").Text = "想订周六";
                     Gui.Button(f, "发送").PerformClick();
-                    Gui.Pump(() => _stub.Server.Store.Messages.Any(m => Jx.Str(m, "content") == "想订周六" && Jx.Int(m, "session_id") == s.Id));
+                    Gui.Pump(() => _stub.Read(st => st.Messages.Any(m => Jx.Str(m, "content") == "想订周六" && Jx.Int(m, "session_id") == s.Id)));
                     SendAs(1002, "user", 1001, "周六可以");
                     var list = Gui.Field<FlowLayoutPanel>(f, "_list");
-                    Gui.Pump(() => Gui.Texts(list).Contains("周六可以") && Gui.Texts(list).Contains("想订周六"));
+                    Gui.Pump(() => Gui.Texts(list).Contains("周六可以") && Gui.Texts(list).Contains("想订周六") && Gui.Texts(list).Contains("欢迎咨询"));
                 }
             }
             finally { SseClient.Stop(); }
@@ -121,9 +125,8 @@ namespace Brimetra.Tests
                 Gui.Pump(() => (view = content.Controls.OfType<MessageView>().FirstOrDefault()) != null && Gui.Field<ChatSession>(view, "_active")?.ChannelType == "cs");
                 Gui.Field<TextBox>(view, "_input").Text = "请问怎么入驻？";
                 Gui.Call(view, "Send");
-                var conv = _stub.Server.Store.Conversations;
-                Gui.Pump(() => _stub.Server.Store.Messages.Any(m => Jx.Str(m, "content") == "请问怎么入驻？"
-                    && conv.Any(c => Jx.Int(c, "id") == Jx.Int(m, "session_id") && Jx.Int(c, "peer_uid") == 1 && Jx.Int(c, "user_id") == 1003)));
+                Gui.Pump(() => _stub.Read(st => st.Messages.Any(m => Jx.Str(m, "content") == "请问怎么入驻？"
+                    && st.Conversations.Any(c => Jx.Int(c, "id") == Jx.Int(m, "session_id") && Jx.Int(c, "peer_uid") == 1 && Jx.Int(c, "user_id") == 1003))));
             }
             finally { AppShell.Logout(); shell.Close(); }
         });

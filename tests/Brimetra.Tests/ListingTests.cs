@@ -16,7 +16,7 @@ namespace Brimetra.Tests
         private readonly StubFixture _stub;
         public ListingTests(StubFixture stub) { _stub = stub; }
 
-        private List<Dictionary<string, object>> Rows(string kind) => _stub.Server.Store.Listings[kind];
+        private List<Dictionary<string, object>> Rows(string kind) => _stub.Read(st => st.Listings[kind].ToList());
 
         private static void Click(Form f, string text)
         {
@@ -33,11 +33,16 @@ namespace Brimetra.Tests
             int total = Rows("operation").Count;
             using (var host = new Form { Size = new Size(900, 700) })
             {
-                var view = new MenuListView(new[] { RemoteConfig.MenuItem("operation") });
+                var menus = new[] { RemoteConfig.MenuItem("carpool"), RemoteConfig.MenuItem("operation") };
+                var view = new MenuListView(menus);
                 host.Controls.Add(view);
                 host.Show();
                 view.LoadAsync();
                 var items = Gui.Field<List<Dictionary<string, object>>>(view, "_items");
+                Gui.Pump(() => items.Count > 0);
+                var tabs = Gui.All(host).OfType<Button>().Where(b => menus.Any(m => b.Text.EndsWith(Jx.Str(m, "name")))).ToList();
+                Assert.Equal(Theme.Primary, tabs[0].BackColor);   // 首个标签高亮
+                tabs[1].PerformClick();
                 Gui.Pump(() => items.Count == 10);
                 Assert.Equal("线路10", items[0]["topic"]);   // 最新的在前
                 Click(host, "加载更多");
@@ -56,9 +61,9 @@ namespace Brimetra.Tests
             {
                 f.Show();
                 Click(f, "加入拼车");
-                Gui.Pump(() => Jx.Int(row, "exist") == before + 1);
+                Gui.Pump(() => _stub.Read(_ => Jx.Int(row, "exist")) == before + 1);
                 Click(f, "退出拼车");
-                Gui.Pump(() => Jx.Int(row, "exist") == before);
+                Gui.Pump(() => _stub.Read(_ => Jx.Int(row, "exist")) == before);
             }
         });
 
@@ -72,12 +77,13 @@ namespace Brimetra.Tests
                 Gui.Pump(() => Gui.Button(f, "提交预订") != null);
                 var packages = Gui.Field<List<Dictionary<string, object>>>(f, "_packages");
                 Assert.Equal(new[] { "山居两日套餐" }, packages.Select(p => Jx.Str(p, "title")));
+                Assert.Contains("距离：未知", Gui.Texts(f));
                 var inputs = Gui.All(f).OfType<TextBox>().Where(t => !(t.Parent is UpDownBase)).ToList();   // 联系人、电话、总价、备注
                 inputs[0].Text = "演示用户"; inputs[1].Text = "13800000001"; inputs[2].Text = "796";
-                int count = _stub.Server.Store.Orders.Count;
+                int count = _stub.Read(st => st.Orders.Count);
                 Gui.Button(f, "提交预订").PerformClick();
-                Gui.Pump(() => _stub.Server.Store.Orders.Count == count + 1);
-                var order = _stub.Server.Store.Orders.Last();
+                Gui.Pump(() => _stub.Read(st => st.Orders.Count) == count + 1);
+                var order = _stub.Read(st => st.Orders.Last());
                 Assert.Equal((1001, 1, 0, 796.0), (Jx.Int(order, "userId"), Jx.Int(order, "houseId"), Jx.Int(order, "status"), Jx.Dbl(order, "totalPrice")));
             }
         });
@@ -170,7 +176,7 @@ namespace Brimetra.Tests
                 Gui.Field<TextBox>(f, "_title").Text = "溪畔小院";
                 Gui.Field<TextBox>(f, "_province").Text = "四川省";
                 Gui.Field<TextBox>(f, "_city").Text = "广元市";
-                Gui.Field<TextBox>(f, "_address").Text = "罐儿铺 3 号";
+                Gui.Field<TextBox>(f, "_address").Text = "四川省广元市罐儿铺 3 号";   // 地图选点给的是完整地址
                 typeof(HousePublishForm).GetField("_lat", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(f, 32.2);
                 typeof(HousePublishForm).GetField("_lng", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(f, 105.8);
                 Gui.Field<Dictionary<string, TextBox>>(f, "_priceCtrls")["week"].Text = "1500";
@@ -181,7 +187,7 @@ namespace Brimetra.Tests
             });
             Assert.Equal(0, Jx.Int(house, "status"));   // 待审核
             var mapped = ListMappers.MapHouse(house);
-            Assert.Equal(("¥260 / 日租", _stub.Server.BaseUrl + url), (mapped["priceText"], mapped["cover"]));
+            Assert.Equal(("¥260 / 日租", _stub.Server.BaseUrl + url, "四川省广元市罐儿铺 3 号"), (mapped["priceText"], mapped["cover"], mapped["locText"]));
             var room = Jx.Map(ListMappers.ParseList(house["rooms_arr"]).Single());
             Assert.Equal("西厢房", Jx.Str(room, "name"));
 

@@ -17,7 +17,7 @@ namespace Brimetra.Tests
             using (var f = new LocationPickerForm(32.30, 105.70))
             {
                 f.Show();
-                Gui.Field<TextBox>(f, "_search").Text = "古城";
+                Gui.Field<TextBox>(f, "_search").AppendText("古城");   // 像用户那样在框里接着输入
                 Gui.Button(f, "搜索").PerformClick();
                 var results = Gui.Field<ListBox>(f, "_results");
                 Gui.Pump(() => results.Items.Count == 1);

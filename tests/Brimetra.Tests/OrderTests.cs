@@ -26,7 +26,7 @@ namespace Brimetra.Tests
             return Jx.Int(Jx.Get(r, "data"), "id");
         }
 
-        private Dictionary<string, object> Order(int id) => _stub.Server.Store.Orders.First(o => Jx.Int(o, "id") == id);
+        private Dictionary<string, object> Order(int id) => _stub.Read(st => st.Orders.First(o => Jx.Int(o, "id") == id));
 
         [Fact]
         public void StatusTabsFilterAndCancelMovesToCancelled() => Gui.Run(() =>
@@ -40,6 +40,8 @@ namespace Brimetra.Tests
                 view.LoadAsync();
                 var rows = Gui.Field<List<Dictionary<string, object>>>(view, "_rows");
                 Gui.Pump(() => rows.Any(o => Jx.Int(o, "id") == id));
+                var price = Gui.All(host).OfType<Label>().First(l => l.Text.StartsWith("¥"));
+                Assert.DoesNotContain(price.Parent.Controls.OfType<Label>(), l => l != price && l.Bounds.IntersectsWith(price.Bounds));   // 标题不盖住价格
 
                 Gui.Button(host, "已取消").PerformClick();
                 Gui.Pump(() => !rows.Any(o => Jx.Int(o, "id") == id));

@@ -45,8 +45,14 @@ namespace Brimetra.Tests
                 form["bankName"] = "农商银行"; form["bankAccount"] = "6200001"; form["bankUser"] = "王小旅";
                 Gui.Button(host, "提交入驻申请").PerformClick();
                 Gui.Pump(() => Gui.Field<bool>(view, "_joined"));
-                var seller = _stub.Server.Store.Sellers.Single(s => Jx.Int(s, "userId") == 1003);
+                var seller = _stub.Read(st => st.Sellers.Single(s => Jx.Int(s, "userId") == 1003));
                 Assert.Equal((1, 1, "王小旅"), (Jx.Int(seller, "sellerType"), Jx.Int(seller, "status"), Jx.Str(seller, "companyName")));
+
+                Sub(view, "编辑卖家信息", "BuildSellerInfoEdit");
+                Gui.Pump(() => Gui.Button(host, "保存") != null);
+                Input(host).Text = "王小旅民宿";
+                Gui.Button(host, "保存").PerformClick();
+                Gui.Pump(() => Gui.Button(host, "编辑信息") != null && Gui.Texts(host).Contains("王小旅民宿"));   // 信息页显示保存后的资料
             }
         });
 
@@ -54,7 +60,7 @@ namespace Brimetra.Tests
         public void WithdrawEmployeesAndHouseOnOff() => Gui.Run(() =>
         {
             _stub.Login("seller");
-            var seller = _stub.Server.Store.Sellers.First(s => Jx.Int(s, "userId") == 1002);
+            var seller = _stub.Read(st => st.Sellers.First(s => Jx.Int(s, "userId") == 1002));
             double before = Jx.Dbl(seller, "balance");
             using (var host = new Form { Size = new Size(1000, 760) })
             {
@@ -68,28 +74,26 @@ namespace Brimetra.Tests
                 Gui.Pump(() => Application.OpenForms.Cast<Form>().Any(f => f.Text == "提现金额不能超过可用余额"));
                 Input(host).Text = "100";
                 Gui.Button(host, "提交提现申请").PerformClick();
-                Gui.Pump(() => Jx.Dbl(seller, "balance") == before - 100);
-                Assert.Contains(_stub.Server.Store.Transactions, t => Jx.Dbl(t, "amount") == -100);
-                Assert.Contains(_stub.Server.Store.Withdrawals, w => Jx.Dbl(w, "amount") == 100);
+                Gui.Pump(() => _stub.Read(_ => Jx.Dbl(seller, "balance")) == before - 100);
+                Assert.True(_stub.Read(st => st.Transactions.Any(t => Jx.Dbl(t, "amount") == -100) && st.Withdrawals.Any(w => Jx.Dbl(w, "amount") == 100)));
 
-                var employees = _stub.Server.Store.Employees;
                 Gui.Pump(() => Gui.Button(host, "提交提现申请") == null && !Gui.Field<bool>(view, "_bizLoading"));   // 提现后回到主页
                 Sub(view, "员工管理", "BuildEmployees");
                 Gui.Pump(() => Gui.Button(host, "添加") != null);
                 Input(host).Text = "1001";
                 Gui.Button(host, "添加").PerformClick();
-                Gui.Pump(() => employees.Any(e => Jx.Int(e, "userId") == 1001) && Gui.Button(host, "删除") != null);
+                Gui.Pump(() => _stub.Read(st => st.Employees.Any(e => Jx.Int(e, "userId") == 1001)) && Gui.Button(host, "删除") != null);
                 Gui.Button(host, "删除").PerformClick();
-                Gui.Pump(() => !employees.Any(e => Jx.Int(e, "userId") == 1001));
+                Gui.Pump(() => !_stub.Read(st => st.Employees.Any(e => Jx.Int(e, "userId") == 1001)));
 
-                var house = _stub.Server.Store.Listings["house"].First(h => Jx.Int(h, "id") == 1);
+                var house = _stub.Read(st => st.Listings["house"].First(h => Jx.Int(h, "id") == 1));
                 Sub(view, "民宿管理", "BuildMyHouses");
                 Button Toggle(string text) => Gui.All(host).OfType<Button>().FirstOrDefault(b => b.Text == text && Gui.Texts(b.Parent.Parent).Contains("七家坡山居小院"));
                 Gui.Pump(() => Toggle("下架") != null);
                 Toggle("下架").PerformClick();
-                Gui.Pump(() => Jx.Int(house, "status") == 2 && Toggle("上架") != null);
+                Gui.Pump(() => _stub.Read(_ => Jx.Int(house, "status")) == 2 && Toggle("上架") != null);
                 Toggle("上架").PerformClick();
-                Gui.Pump(() => Jx.Int(house, "status") == 1);
+                Gui.Pump(() => _stub.Read(_ => Jx.Int(house, "status")) == 1);
             }
         });
 
@@ -97,7 +101,6 @@ namespace Brimetra.Tests
         public void PackageCreateEditOffSaleDelete() => Gui.Run(() =>
         {
             _stub.Login("seller");
-            var packages = _stub.Server.Store.Packages;
             var f = new PackageEditForm(1, null);
             f.Show();
             Gui.Pump(() => Gui.Button(f, "保存") != null);
@@ -106,15 +109,15 @@ namespace Brimetra.Tests
             Gui.Field<DateTimePicker>(f, "_startDate").Checked = true;
             Gui.Field<DateTimePicker>(f, "_endDate").Checked = true;
             Gui.Button(f, "保存").PerformClick();
-            Gui.Pump(() => packages.Any(p => Jx.Str(p, "title") == "冬日围炉"));
-            var pkg = packages.Single(p => Jx.Str(p, "title") == "冬日围炉");
+            Gui.Pump(() => _stub.Read(st => st.Packages.Any(p => Jx.Str(p, "title") == "冬日围炉")));
+            var pkg = _stub.Read(st => st.Packages.Single(p => Jx.Str(p, "title") == "冬日围炉"));
 
             var e = new PackageEditForm(1, new Dictionary<string, object>(pkg));
             e.Show();
             Gui.Pump(() => Gui.Button(e, "保存") != null);
             Gui.Field<TextBox>(e, "_title").Text = "冬日围炉夜话";
             Gui.Button(e, "保存").PerformClick();
-            Gui.Pump(() => Jx.Str(pkg, "title") == "冬日围炉夜话");
+            Gui.Pump(() => _stub.Read(_ => Jx.Str(pkg, "title")) == "冬日围炉夜话");
 
             using (var m = new PackageManageForm(1))
             {
@@ -122,7 +125,7 @@ namespace Brimetra.Tests
                 Gui.Pump(() => Gui.Button(m, "下架") != null && Gui.Texts(m).Contains("冬日围炉夜话"));
                 Button On(string text) => Gui.All(m).OfType<Button>().First(b => b.Text == text && Gui.Texts(b.Parent.Parent).Contains("冬日围炉夜话"));   // 按钮行在套餐卡片里
                 On("下架").PerformClick();
-                Gui.Pump(() => Jx.Int(pkg, "status") == 2);
+                Gui.Pump(() => _stub.Read(_ => Jx.Int(pkg, "status")) == 2);
                 using (var d = new DetailForm("house", 1))
                 {
                     d.Show();
@@ -132,7 +135,7 @@ namespace Brimetra.Tests
                 Gui.Pump(() => Gui.All(m).OfType<Button>().Any(b => b.Text == "上架"));
                 Gui.ConfirmNext();
                 On("删除").PerformClick();
-                Gui.Pump(() => !packages.Contains(pkg));
+                Gui.Pump(() => !_stub.Read(st => st.Packages.Contains(pkg)));
             }
         });
     }

@@ -33,6 +33,9 @@ namespace Brimetra.Tests
             ApiClient.SetBizToken(Jx.Str(Jx.Get(r, "data"), "token"));
         }
 
+        /// <summary>在替身后端自己的锁下读它的数据（监听线程可能正在改）。</summary>
+        public T Read<T>(Func<Store, T> read) { lock (Server.Store.Gate) return read(Server.Store); }
+
         public void Dispose() => Server.Stop();
     }
 

@@ -63,17 +63,27 @@ namespace Brimetra.App
             var price = Jx.Map(Jx.Get(raw, "price") is string s ? Json.Parse(s) : Jx.Get(raw, "price"));
             var labels = RemoteConfig.RentTypeLabels;
             var best = RemoteConfig.RentTypeOrder.Where(k => Jx.Dbl(price, k) > 0).OrderBy(k => Jx.Dbl(price, k)).FirstOrDefault();
-            return new Dictionary<string, object>
+            var m = new Dictionary<string, object>
             {
                 { "id", Jx.Int(raw, "id") },
                 { "title", Jx.Str(raw, "title") },
                 { "cover", Cover(raw) },
                 { "priceText", best == null ? "" : "¥" + Jx.Str(price, best) + " / " + (labels.TryGetValue(best, out var l) ? l : best) },
                 { "typeText", string.Join(" · ", new[] { Jx.Str(raw, "house_type", Jx.Str(raw, "houseType")), Jx.Str(raw, "rent_way", Jx.Str(raw, "rentWay")) }.Where(x => x != "")) },
-                { "locText", Region(raw, "province", "city", "district", "address") },
-                { "disText", Jx.Str(raw, "distance") },
+                { "locText", Location(raw) },
                 { "status", Jx.Int(raw, "status") },
             };
+            if (Jx.Str(raw, "distance") != "") m["disText"] = Jx.Str(raw, "distance");   // 没有距离就不给，详情显示“未知”
+            return m;
+        }
+
+        /// <summary>省市区 + 详细地址；地图选点的地址已带省市区时，只补它前面缺的那几级。</summary>
+        private static string Location(object raw)
+        {
+            var parts = new[] { "province", "city", "district" }.Select(k => Jx.Str(raw, k)).ToList();
+            string addr = Jx.Str(raw, "address");
+            int i = parts.FindIndex(x => x != "" && addr.StartsWith(x));
+            return string.Concat(i < 0 ? parts : parts.Take(i)) + addr;
         }
     }
 }

@@ -39,8 +39,17 @@ namespace Brimetra.App
             return b;
         }
 
-        public static TextBox Input(string text, bool password = false, int width = 240) =>
-            new TextBox { Text = text, UseSystemPasswordChar = password, Width = width, Font = Theme.FBody };
+        /// <summary>输入框：text 是占位提示，框空时灰字显示（Mono 不认 EM_SETCUEBANNER，用框内的 Label 画）。</summary>
+        public static TextBox Input(string text, bool password = false, int width = 240)
+        {
+            var tb = new TextBox { UseSystemPasswordChar = password, Width = width, Font = Theme.FBody };
+            if (string.IsNullOrEmpty(text)) return tb;
+            var hint = new Label { Text = text, Font = Theme.FBody, ForeColor = Theme.SubText, BackColor = tb.BackColor, AutoSize = true, Location = new Point(3, 1), Cursor = Cursors.IBeam };
+            hint.Click += (s, e) => tb.Focus();
+            tb.TextChanged += (s, e) => hint.Visible = tb.TextLength == 0;
+            tb.Controls.Add(hint);
+            return tb;
+        }
 
         public static Label Text(string text, Font font, Color color) =>
             new Label { Text = text, Font = font, ForeColor = color, AutoSize = true, BackColor = Color.Transparent };

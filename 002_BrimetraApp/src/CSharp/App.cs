@@ -398,7 +398,7 @@ namespace Brimetra.App
                 Font = Theme.FBold,
                 ForeColor = Theme.Text,
                 AutoSize = false,
-                Width = Math.Max(200, card.Width - 32),
+                Width = Math.Max(200, card.Width - 180),
                 Height = 22,
                 Location = new Point(16, 42),
                 AutoEllipsis = true,

@@ -103,14 +103,18 @@ namespace Brimetra.Core
             return s;
         }
 
-        /// <summary>向服务端打开（找或建）该频道的会话，把服务端 id 与资料并入本地会话。</summary>
+        /// <summary>向服务端打开（找或建）该频道的会话，把服务端 id 与资料并入本地会话，再取最新一页消息。</summary>
         public async Task AdoptSessionId(string channelType, int channelId)
         {
             var r = await ApiClient.PostAsync("/cs/session/open", new Dictionary<string, object> { { "channel_type", channelType }, { "channel_id", channelId } });
             var row = Jx.GetMap(r, "data");
             if (Jx.Int(r, "code", -1) != 0 || row == null) return;
-            lock (_gate) Merge(row);
-            Raise();
+            ChatSession s;
+            lock (_gate) s = Merge(row);
+            var list = await ApiClient.GetAsync("/cs/message/list", new Dictionary<string, object> { { "session_id", s.Id }, { "page", 1 }, { "perPage", 20 } });
+            foreach (var m in Jx.GetList(Jx.Get(list, "data"), "list")) UpsertMessage(NormMsgRow(Jx.Map(m)));
+            if (ReferenceEquals(s, _active)) MarkSessionRead(s);   // 聊天窗已开着：服务端也记已读
+            else Raise();
         }
 
         /// <summary>退出登录：丢掉上一位用户的会话与消息。</summary>
@@ -222,7 +226,8 @@ namespace Brimetra.Core
             {
                 s.LastMsgTime = m.CreatedAt;
                 s.LastMsgContent = m.Content;
-                if (!m.Mine && !ReferenceEquals(s, _active)) s.Unread++;
+                if (!m.Mine && ReferenceEquals(s, _active)) MarkSessionRead(s);   // 正在看的会话：服务端也记已读
+                else if (!m.Mine) s.Unread++;
             }
             if (!m.Mine) Notifier.Notify((m.SenderName != "" ? m.SenderName + "：" : "") + m.Content);
             Raise();

@@ -54,7 +54,6 @@ namespace Brimetra.App
             };
             if (_menus.Length > 1)
             {
-                FlowLayoutPanel row = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, BackColor = Theme.Bg };
                 foreach (object menuObj in _menus)
                 {
                     if (menuObj == null) continue;
@@ -68,9 +67,8 @@ namespace Brimetra.App
                     };
                     b.FlatAppearance.BorderColor = Theme.Border;
                     b.Click += (s, e) => SelectMenu(m, b);
-                    row.Controls.Add(b);
+                    tabs.Controls.Add(b);
                 }
-                tabs.Controls.Add(row);
             }
             else if (_menus.Length == 1 && _menus[0] != null)
             {

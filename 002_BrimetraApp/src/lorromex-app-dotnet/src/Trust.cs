@@ -207,6 +207,7 @@ namespace Brimetra.App
             Controls.Add(tip);
             _result.Dock = DockStyle.Fill; _result.Margin = new Padding(20);
             Controls.Add(_result);
+            _result.BringToFront();   // 最后停靠：只占页头下方的空间
             if (!string.IsNullOrEmpty(_no.Text)) Query();
         }
 

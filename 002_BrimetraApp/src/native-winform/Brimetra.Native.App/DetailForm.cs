@@ -198,7 +198,7 @@ namespace Brimetra.App
             Add(Row("价格", Jx.ToStr(m["priceText"], "")));
             Add(Row("类型", Jx.ToStr(m["typeText"], "")));
             Add(Row("位置", Jx.ToStr(m["locText"], "")));
-            Add(Row("距离", Jx.ToStr(m["disText"], "")));
+            Add(Row("距离", Jx.Str(m, "disText", "未知")));
 
             var descV = Jx.Str(_info, "description", Jx.Str(_info, "detail", ""));
             if (!string.IsNullOrEmpty(descV)) Add(Desc(descV));

@@ -1052,6 +1052,7 @@ namespace Brimetra.App
                 {
                     Ui.Toast("保存成功");
                     _editForm = null;
+                    _sellerData = Jx.Get(await ApiClient.PostAsync("/villa/seller/info", new Dictionary<string, object> { ["biz_type"] = _biz }), "data") ?? _sellerData;
                     ShowSub("卖家信息", p => BuildSellerInfo(p, _sellerData));
                 }
                 else { Ui.Toast("保存失败：" + Jx.Str(res, "msg", "")); }
