@@ -35,6 +35,17 @@ namespace Brimetra.Tests
             using (await Http.Sse.SendAsync(guest, HttpCompletionOption.ResponseHeadersRead))
                 WaitFor(() => SseClient.IsOnline("1003"));
 
+            // 断线期间对方下线：重连时 connect 的全量名单替换旧集合
+            SseClient.Stop();
+            WaitFor(() => { _stub.Server.Sse.Push(1003, "heartbeat", null); return !_stub.Server.Sse.Online().Contains(1003); });
+            bool connected = false;
+            Action<string, object> onEvent = (type, data) => { if (type == "connect") connected = true; };
+            SseClient.Event += onEvent;
+            SseClient.Start();
+            WaitFor(() => connected);
+            SseClient.Event -= onEvent;
+            Assert.False(SseClient.IsOnline("1003"));
+
             // 签名不对的 token（未过期）被服务端拒绝 → Forbidden（旧连接收尾后按重连间隔再连）
             SseClient.Stop();
             var t = _stub.Server.Auth.Issue(1001);

@@ -241,7 +241,7 @@ namespace Brimetra.Core
                         if (d != null && Jx.Get(d, "identities") != null)
                         {
                             var arr = Jx.Get(d, "identities") as IEnumerable<object>;
-                            if (arr != null) foreach (var v in arr) _onlineIds.Add(Jx.ToStr(v, ""));
+                            if (arr != null) lock (Gate) { _onlineIds.Clear(); foreach (var v in arr) _onlineIds.Add(Jx.ToStr(v, "")); }
                         }
                     }
                     catch { }
@@ -251,7 +251,7 @@ namespace Brimetra.Core
                         string uid = Jx.Str(data, "userId", "");
                         if (string.IsNullOrEmpty(uid)) uid = Jx.Str(data, "uid", "");
                         if (string.IsNullOrEmpty(uid)) uid = Jx.Str(data, "id", "");
-                        if (!string.IsNullOrEmpty(uid)) _onlineIds.Add(uid);
+                        if (!string.IsNullOrEmpty(uid)) lock (Gate) { _onlineIds.Add(uid); }
                         break;
                     }
                 case "offline":
@@ -259,7 +259,7 @@ namespace Brimetra.Core
                         string uid = Jx.Str(data, "userId", "");
                         if (string.IsNullOrEmpty(uid)) uid = Jx.Str(data, "uid", "");
                         if (string.IsNullOrEmpty(uid)) uid = Jx.Str(data, "id", "");
-                        if (!string.IsNullOrEmpty(uid)) _onlineIds.Remove(uid);
+                        if (!string.IsNullOrEmpty(uid)) lock (Gate) { _onlineIds.Remove(uid); }
                         break;
                     }
                 case "message":
@@ -305,12 +305,13 @@ namespace Brimetra.Core
         {
             if (_manualStop) return;
             StopHeartbeat();
-            int capped = Math.Min(_reconnectAttempt, 3);
-            int delay = (int)Math.Min(RetryBase * Math.Pow(2, capped), RetryMax);
-            _reconnectAttempt++;
             lock (Gate)
             {
-                if (_reconnectTimer != null) _reconnectTimer.Dispose();
+                // 同一次断线只排一次：心跳超时关流后，读循环收尾也会走到这里
+                if (_reconnectTimer != null) return;
+                int capped = Math.Min(_reconnectAttempt, 3);
+                int delay = (int)Math.Min(RetryBase * Math.Pow(2, capped), RetryMax);
+                _reconnectAttempt++;
                 _reconnectTimer = new Timer(_ =>
                 {
                     lock (Gate) { if (_reconnectTimer != null) { _reconnectTimer.Dispose(); _reconnectTimer = null; } }

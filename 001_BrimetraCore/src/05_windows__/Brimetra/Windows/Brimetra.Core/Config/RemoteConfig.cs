@@ -102,9 +102,9 @@ namespace Brimetra.Core
         private static string Sig(string text)
         {
             ulong h = 14695981039346656037UL;
-            foreach (var ch in text)
+            foreach (var b in System.Text.Encoding.UTF8.GetBytes(text))
             {
-                h ^= (byte)ch;
+                h ^= b;
                 h *= 1099511628211UL;
             }
             return h.ToString("x16");
