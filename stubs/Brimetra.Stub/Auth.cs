@@ -63,7 +63,8 @@ namespace Brimetra.Stub
         {
             var mode = r.Str("mode");
             var account = r.Need("account", "账号");
-            var pwd = r.Need("password", "密码");
+            r.Need("password", "密码");
+            var pwd = Jx.Str(r.Body, "password", "");   // 密码原样存取，不去首尾空格
             if (pwd.Length < 6) throw new ApiError("密码至少 6 位");
             var key = mode == "email" ? "email" : mode == "mobile" ? "phone" : "account";
             if (mode != "username") CheckCode(account, r.Need("code", "验证码"));
@@ -108,7 +109,8 @@ namespace Brimetra.Stub
         private object LoginSystem(Req r)
         {
             var account = r.Need("account", "账号");
-            var pwd = r.Need("password", "密码");
+            r.Need("password", "密码");
+            var pwd = Jx.Str(r.Body, "password", "");   // 密码原样存取，不去首尾空格
             Dictionary<string, object> user;
             lock (_server.Store.Gate)
                 user = _server.Store.Users.FirstOrDefault(u => Jx.Str(u, "password") == pwd &&

@@ -67,10 +67,15 @@ namespace Brimetra.Tests
                     host.Show();
                     var load = view.LoadAsync();
                     Gui.Pump(() => load.IsCompleted);
+                    var row = Gui.Field<FlowLayoutPanel>(view, "_sessionList").Controls[0];
                     Gui.Call(view, "SelectSession", s);
                     Gui.Pump(() => Gui.Field<int>(view, "_historyPage") == 1 && Gui.Field<bool>(view, "_hasMoreHistory"));
+                    Assert.True(row.IsDisposed);   // 会话列表重渲染释放旧行
                     Gui.Call(view, "LoadHistory", true);
                     Gui.Pump(() => Gui.Field<int>(view, "_historyPage") == 2 && !Gui.Field<bool>(view, "_hasMoreHistory"));
+                    var bubble = Gui.Field<FlowLayoutPanel>(view, "_msgList").Controls[0];
+                    host.Width += 120;
+                    Gui.Pump(() => bubble.IsDisposed);   // 改宽重渲染释放旧气泡
                     Assert.Equal(0, s.Unread);   // 打开即已读
                     SendAs(1003, "user", 1001, "好的");
                     Gui.Pump(() => store.MessagesForChat(s).Any(m => m.Content == "好的"));
@@ -96,12 +101,14 @@ namespace Brimetra.Tests
                 using (var f = new ChatForm(s))
                 {
                     f.Show();
+                    var first = Gui.Field<FlowLayoutPanel>(f, "_list").Controls[0];
                     Gui.Field<TextBox>(f, "_input").Text = "想订周六";
                     Gui.Button(f, "发送").PerformClick();
                     Gui.Pump(() => _stub.Read(st => st.Messages.Any(m => Jx.Str(m, "content") == "想订周六" && Jx.Int(m, "session_id") == s.Id)));
                     SendAs(1002, "user", 1001, "周六可以");
                     var list = Gui.Field<FlowLayoutPanel>(f, "_list");
                     Gui.Pump(() => Gui.Texts(list).Contains("周六可以") && Gui.Texts(list).Contains("想订周六") && Gui.Texts(list).Contains("欢迎咨询"));
+                    Assert.True(first.IsDisposed);   // 重渲染释放旧气泡
                 }
             }
             finally { SseClient.Stop(); }

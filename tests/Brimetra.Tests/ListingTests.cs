@@ -39,14 +39,15 @@ namespace Brimetra.Tests
                 host.Show();
                 view.LoadAsync();
                 var items = Gui.Field<List<Dictionary<string, object>>>(view, "_items");
-                Gui.Pump(() => items.Count > 0);
                 var tabs = Gui.All(host).OfType<Button>().Where(b => menus.Any(m => b.Text.EndsWith(Jx.Str(m, "name")))).ToList();
                 Assert.Equal(Theme.Primary, tabs[0].BackColor);   // 首个标签高亮
-                tabs[1].PerformClick();
+                tabs[1].PerformClick();   // 首个标签的列表还在路上就切换
                 Gui.Pump(() => items.Count == 10);
                 Assert.Equal("线路10", items[0]["topic"]);   // 最新的在前
+                var card = Gui.All(host).OfType<CardPanel>().First();
                 Click(host, "加载更多");
                 Gui.Pump(() => items.Count == Math.Min(20, total));
+                Assert.True(card.IsDisposed);   // 重渲染释放旧卡片
                 Assert.Equal(items.Count, items.Select(x => x["id"]).Distinct().Count());
             }
         });
@@ -78,6 +79,9 @@ namespace Brimetra.Tests
                 var packages = Gui.Field<List<Dictionary<string, object>>>(f, "_packages");
                 Assert.Equal(new[] { "山居两日套餐" }, packages.Select(p => Jx.Str(p, "title")));
                 Assert.Contains("距离：未知", Gui.Texts(f));
+                var title = Gui.All(f).OfType<Label>().First();
+                f.Width += 120;   // 改宽重排，旧控件释放
+                Gui.Pump(() => title.IsDisposed && Gui.Button(f, "提交预订") != null);
                 var inputs = Gui.All(f).OfType<TextBox>().Where(t => !(t.Parent is UpDownBase)).ToList();   // 联系人、电话、总价、备注
                 inputs[0].Text = "演示用户"; inputs[1].Text = "13800000001"; inputs[2].Text = "796";
                 int count = _stub.Read(st => st.Orders.Count);
@@ -134,6 +138,8 @@ namespace Brimetra.Tests
             Assert.Equal("¥80/人", ListMappers.FieldMapper("carpool")(car)["priceText"]);
             Edit(new CarpoolPublishForm(Jx.Int(car, "id"), true), "_topic", "周日下午回成都");
             Assert.Equal("周日下午回成都", Jx.Str(car, "topic"));
+            Edit(new PublishForm("carpool", Jx.Int(car, "id"), true), "_topic", "周日傍晚回成都");   // 通用表单编辑带上 id
+            Assert.Equal("周日傍晚回成都", Jx.Str(car, "topic"));
 
             var o = new OperationPublishForm(0, false);
             var line = Publish(o, "operation", () =>
@@ -177,6 +183,7 @@ namespace Brimetra.Tests
                 Gui.Field<TextBox>(f, "_province").Text = "四川省";
                 Gui.Field<TextBox>(f, "_city").Text = "广元市";
                 Gui.Field<TextBox>(f, "_address").Text = "四川省广元市罐儿铺 3 号";   // 地图选点给的是完整地址
+                Gui.Field<TextBox>(f, "_area").Text = "120.5";
                 typeof(HousePublishForm).GetField("_lat", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(f, 32.2);
                 typeof(HousePublishForm).GetField("_lng", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(f, 105.8);
                 Gui.Field<Dictionary<string, TextBox>>(f, "_priceCtrls")["week"].Text = "1500";
@@ -193,6 +200,7 @@ namespace Brimetra.Tests
 
             Edit(new HousePublishForm(Jx.Int(house, "id")), "_title", "溪畔山居");
             Assert.Equal("溪畔山居", Jx.Str(house, "title"));
+            Assert.Equal(120.5, Jx.Dbl(house, "area"));   // 带小数的面积编辑后不丢
             Assert.Equal(Jx.Int(room, "id"), Jx.Int(ListMappers.ParseList(house["rooms_arr"]).Single(), "id"));   // 房间保持原 id
             Assert.Equal(-1, Jx.Int(ListMappers.ParseList(house["images"]).Single(), "roomIndex"));
         });

@@ -71,13 +71,18 @@ namespace Brimetra.Tests
                 Gui.Field<TextBox>(f, "_nick").Text = "新人";
                 Gui.Button(f, "注册").PerformClick();
                 Assert.Equal("密码至少 6 位", Gui.Field<Label>(f, "_err").Text);
-                Gui.Field<TextBox>(f, "_pwd").Text = "abcdef";
+                Gui.Field<TextBox>(f, "_pwd").Text = "abcdef ";   // 密码按原样保存，含尾部空格
                 Gui.Button(f, "注册").PerformClick();
                 Gui.Pump(() => f.DialogResult == DialogResult.OK);
             }
-            var login = AuthStore.LoginSystem("newbie", "abcdef");
-            Gui.Pump(() => login.IsCompleted);
-            Assert.Equal(0, Jx.Int(login.Result, "code", -1));
+            using (var f = new LoginForm())
+            {
+                f.Show();
+                Gui.Field<TextBox>(f, "_aId").Text = "newbie";
+                Gui.Field<TextBox>(f, "_aPwd").Text = "abcdef ";
+                Gui.Button(Gui.Field<TabControl>(f, "_tabs").TabPages[0], "登录").PerformClick();
+                Gui.Pump(() => f.DialogResult == DialogResult.OK);
+            }
             Assert.Equal("新人", AuthStore.NickName);
         });
     }

@@ -11,6 +11,9 @@ namespace Brimetra.Tests
     {
         public MapPickerTests(StubFixture stub) { }
 
+        private static void Mouse(Control c, string name, int x) =>
+            typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, 100, 0) });
+
         [Fact]
         public void SearchPickAndConfirmReturnsRegionAndCoords() => Gui.Run(() =>
         {
@@ -26,10 +29,25 @@ namespace Brimetra.Tests
                 Gui.Pump(() => f.Address.Contains("太守街"));   // 地图移到所选地点后反查
                 Assert.Equal("昭化区", f.District);
 
+                // 慢慢拖：每步 1px，松开后坐标跟到新中心
+                var map = Gui.Field<TileMapPanel>(f, "_map");
+                double lng = f.Lng;
+                Mouse(map, "OnMouseDown", 100);
+                for (int x = 101; x <= 110; x++) Mouse(map, "OnMouseMove", x);
+                Mouse(map, "OnMouseUp", 110);
+                Assert.NotEqual(lng, f.Lng);
+
+                // 选了别处马上确认：地址跟着新中心
+                Gui.Field<TextBox>(f, "_search").Text = "剑门";
+                Gui.Button(f, "搜索").PerformClick();
+                Gui.Pump(() => results.Items.Count == 1 && results.Items[0].ToString().StartsWith("剑门"));
+                results.SelectedIndex = 0;
+                typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(results, new object[] { EventArgs.Empty });
                 Gui.Button(f, "确认位置").PerformClick();
                 Gui.Pump(() => f.DialogResult == DialogResult.OK);
-                Assert.Equal(("四川省", "广元市"), (f.Province, f.City));
-                Assert.Equal(32.3228, f.Lat, 3);
+                Assert.Equal(("四川省", "广元市", "剑阁县"), (f.Province, f.City, f.District));
+                Assert.Contains("剑门关路", f.Address);
+                Assert.Equal(32.2125, f.Lat, 3);
             }
         });
     }

@@ -43,8 +43,9 @@ namespace Brimetra.Tests
                 var price = Gui.All(host).OfType<Label>().First(l => l.Text.StartsWith("¥"));
                 Assert.DoesNotContain(price.Parent.Controls.OfType<Label>(), l => l != price && l.Bounds.IntersectsWith(price.Bounds));   // 标题不盖住价格
 
-                Gui.Button(host, "已取消").PerformClick();
-                Gui.Pump(() => !rows.Any(o => Jx.Int(o, "id") == id));
+                Gui.Button(host, "待支付").PerformClick();
+                Gui.Button(host, "已取消").PerformClick();   // 待支付的列表还在路上就切走
+                Gui.Pump(() => !rows.Any(o => Jx.Int(o, "id") == id) && price.IsDisposed);
                 Assert.All(rows, o => Assert.Equal(2, Jx.Int(o, "status")));
 
                 Gui.Button(host, "待支付").PerformClick();

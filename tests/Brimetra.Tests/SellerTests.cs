@@ -59,6 +59,8 @@ namespace Brimetra.Tests
         [Fact]
         public void WithdrawEmployeesAndHouseOnOff() => Gui.Run(() =>
         {
+            _stub.Login("demo");   // 一张待支付的订单
+            int orderId = Jx.Int(Jx.Get(ApiClient.PostAsync("/villa/order/create", new Dictionary<string, object> { { "biz_type", "Villa" }, { "house_id", 1 }, { "in_date", "2027-02-01" }, { "out_date", "2027-02-02" }, { "people_count", 2 }, { "total_price", "398" }, { "guest_name", "演示用户" }, { "guest_phone", "13800000001" } }).Result, "data"), "id");
             _stub.Login("seller");
             var seller = _stub.Read(st => st.Sellers.First(s => Jx.Int(s, "userId") == 1002));
             double before = Jx.Dbl(seller, "balance");
@@ -66,6 +68,11 @@ namespace Brimetra.Tests
             {
                 var view = Open(host);
                 Gui.Pump(() => Gui.Field<bool>(view, "_joined"));
+                var rows = Gui.Field<List<Dictionary<string, object>>>(view, "_orderRows");
+                Gui.Button(host, "已取消").PerformClick();
+                Gui.Button(host, "待支付").PerformClick();   // 已取消的列表还在路上就换筛选
+                Gui.Pump(() => rows.Any(o => Jx.Int(o, "id") == orderId) && !Gui.Field<bool>(view, "_ordersLoading"));
+                Assert.All(rows, o => Assert.Equal(0, Jx.Int(o, "status")));
 
                 Gui.Call(view, "ShowWithdraw", Gui.Field<object>(view, "_sellerData"));
                 Gui.Pump(() => Gui.Button(host, "提交提现申请") != null);
@@ -94,6 +101,15 @@ namespace Brimetra.Tests
                 Gui.Pump(() => _stub.Read(_ => Jx.Int(house, "status")) == 2 && Toggle("上架") != null);
                 Toggle("上架").PerformClick();
                 Gui.Pump(() => _stub.Read(_ => Jx.Int(house, "status")) == 1);
+
+                // 另入驻乡村旅行：该 Tab 的流水只有它自己的
+                Gui.Await(ApiClient.PostAsync("/villa/seller/create", new Dictionary<string, object> { { "biz_type", "Trip" }, { "seller_type", 1 }, { "company_name", "李山居" }, { "credit_code", "5101" }, { "bank_name", "农商银行" }, { "bank_account", "6200002" }, { "bank_user", "李山居" } }));
+                var back = Gui.Button(host, "← 返回");
+                Gui.Button(host, "乡村旅行").PerformClick();
+                Gui.Pump(() => Gui.Field<bool>(view, "_joined") && Gui.Field<string>(view, "_biz") == "Trip");
+                Assert.True(back.IsDisposed);   // 切 Tab 释放旧内容
+                Sub(view, "资金流水", "BuildTransaction");
+                Gui.Pump(() => Gui.Texts(host).Contains("暂无流水记录"));
             }
         });
 

@@ -129,7 +129,7 @@ public class OperationPublishForm : Form
 
         _msg = new Label { Text = "", Font = Theme.FSmall, ForeColor = Theme.Danger, AutoSize = true, Margin = new Padding(0, 8, 0, 0) };
         _stack.Controls.Add(_msg);
-        var btn = Ui.PrimaryButton(_isEdit ? "确认编辑" : "确认发布", async (_, _) => await Submit(), 140);
+        var btn = Ui.PrimaryButton(_isEdit ? "确认编辑" : "确认发布", async (s, _) => { var b = (Control)s; b.Enabled = false; await Submit(); b.Enabled = true; }, 140);   // 提交中不再受理点击
         btn.Margin = new Padding(0, 16, 0, 0);
         _stack.Controls.Add(btn);
         _stack.Controls.Add(new Panel { Width = 1, Height = 1, Margin = new Padding(0, 0, 0, 20), BackColor = Color.Transparent });

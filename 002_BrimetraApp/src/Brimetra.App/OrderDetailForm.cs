@@ -19,6 +19,8 @@ namespace Brimetra.App
         private object _raw;
         private bool _rendering;
         private int _lastW = -1;
+        // 状态图标共用一个字体（Label 不释放自己的 Font）
+        private static readonly Font StatusIconFont = new Font("Segoe UI Emoji", 30f);
 
         public OrderDetailForm(int id, Action onChanged)
         {
@@ -65,12 +67,12 @@ namespace Brimetra.App
 
         private async Task LoadInfo()
         {
-            _stack.Controls.Clear();
+            Ui.Clear(_stack);
             _order = null;
             _raw = null;
             _stack.Controls.Add(Muted("加载中…"));
             var resp = await ApiClient.PostAsync("/villa/order/info", new Dictionary<string, object> { { "id", _id } });
-            _stack.Controls.Clear();
+            Ui.Clear(_stack);
             var data = Jx.Int(resp, "code", 0) == 0 ? Jx.Get(resp, "data") : null;
             if (data == null || Jx.Get(data, "id") == null)
             {
@@ -96,7 +98,7 @@ namespace Brimetra.App
             {
                 var w = ContentWidth;
                 _stack.SuspendLayout();
-                _stack.Controls.Clear();
+                Ui.Clear(_stack);
 
                 var o = _order;
                 var raw = _raw;
@@ -118,7 +120,7 @@ namespace Brimetra.App
                 headerCard.Width = w;
                 headerCard.Margin = new Padding(0, 0, 0, 12);
                 var hy = 24;
-                headerCard.Controls.Add(Make(statusEmoji, new Font("Segoe UI Emoji", 30f), Color.White, 0, hy, w, 48, ContentAlignment.MiddleCenter)); hy += 52;
+                headerCard.Controls.Add(Make(statusEmoji, StatusIconFont, Color.White, 0, hy, w, 48, ContentAlignment.MiddleCenter)); hy += 52;
                 headerCard.Controls.Add(Make(title, Theme.FSubTitle, Color.White, 0, hy, w, 26, ContentAlignment.MiddleCenter)); hy += 30;
                 if (!string.IsNullOrEmpty(biz))
                 {

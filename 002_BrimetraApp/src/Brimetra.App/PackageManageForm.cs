@@ -49,7 +49,7 @@ namespace Brimetra.App
         {
             if (_loading) return;
             _loading = true;
-            _stack.Controls.Clear();
+            Ui.Clear(_stack);
             _stack.Controls.Add(Ui.Text("加载中…", Theme.FBody, Theme.SubText));
             try
             {
@@ -89,7 +89,7 @@ namespace Brimetra.App
             {
                 var w = ContentWidth;
                 _stack.SuspendLayout();
-                _stack.Controls.Clear();
+                Ui.Clear(_stack);
 
                 // 顶部操作条：标题 + 新增按钮
                 var toolbar = new FlowLayoutPanel

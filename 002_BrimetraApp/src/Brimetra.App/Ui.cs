@@ -89,6 +89,16 @@ namespace Brimetra.App
             else host.BeginInvoke(action);
         }
 
+        /// <summary>清空容器并释放移出的子控件（Controls.Clear 只移出，窗口句柄还在）；keep 只移出、留作复用。</summary>
+        public static void Clear(Control host, Control keep = null)
+        {
+            foreach (var c in host.Controls.Cast<Control>().ToList())
+            {
+                host.Controls.Remove(c);
+                if (c != keep) c.Dispose();
+            }
+        }
+
         /// <summary>异步下载图片放进 PictureBox。</summary>
         public static async void LoadImage(PictureBox pb, string url)
         {

@@ -195,8 +195,10 @@ namespace Brimetra.App
                 {
                     byte[] data = await Http.Media.GetByteArrayAsync(h + "/qr/" + file).ConfigureAwait(false);
                     using (System.IO.MemoryStream ms = new System.IO.MemoryStream(data))
+                    using (Image src = Image.FromStream(ms))
                     {
-                        return Image.FromStream(ms);
+                        // 复制为独立位图：FromStream 的图在流释放后不能再画
+                        return new Bitmap(src);
                     }
                 }
                 catch { }
@@ -219,6 +221,7 @@ namespace Brimetra.App
         private readonly List<Dictionary<string, object>> _rows = new List<Dictionary<string, object>>();
         private FlowLayoutPanel _list;
         private bool _loading;
+        private int _loadSeq;   // 每次请求加一；切换状态 Tab 后旧请求的响应作废
         private string _info;
 
         public override async Task LoadAsync()
@@ -279,15 +282,17 @@ namespace Brimetra.App
 
         private async Task LoadOrders(bool reset)
         {
-            if (_loading) { return; }
+            if (_loading && !reset) { return; }
             _loading = true;
+            int seq = ++_loadSeq;
             try
             {
                 var p = new Dictionary<string, object> { ["type"] = "buyer", ["page"] = _page, ["perPage"] = RemoteConfig.PerPage };
                 if (_queryStatus >= 0) { p["status"] = _queryStatus; }
                 object r = await ApiClient.PostAsync("/villa/order/list", p);
+                if (seq != _loadSeq) { return; }
                 if (reset) { _rows.Clear(); _info = null; }
-                if (Jx.Int(r, "code", 0) != 0) { _info = Jx.Str(r, "msg", "加载失败"); RenderRows(); return; }
+                if (Jx.Int(r, "code", 0) != 0) { if (!reset) { _page--; } _info = Jx.Str(r, "msg", "加载失败"); RenderRows(); return; }
                 object d = Jx.Get(r, "data");
                 List<object> list = Jx.GetList(d, "list");
                 _pageCount = Jx.Int(d, "pageCount", _page);
@@ -299,18 +304,18 @@ namespace Brimetra.App
                 if (list.Count == 0 && _page == 1) { _info = "暂无订单"; }
                 RenderRows();
             }
-            finally { _loading = false; }
+            finally { if (seq == _loadSeq) { _loading = false; } }
         }
 
         private void RenderRows()
         {
             _list.SuspendLayout();
-            _list.Controls.Clear();
+            Ui.Clear(_list);
             foreach (Dictionary<string, object> o in _rows) { _list.Controls.Add(BuildCard(o)); }
             if (_rows.Count == 0 && !string.IsNullOrEmpty(_info)) { AddInfo(_info); }
             if (_page < _pageCount)
             {
-                Button more = Ui.GhostButton("加载更多", (s, e) => { _page++; LoadOrders(reset: false); }, 120);
+                Button more = Ui.GhostButton("加载更多", (s, e) => { if (_loading) { return; } _page++; LoadOrders(reset: false); }, 120);
                 more.Margin = new Padding(0, 6, 0, 0);
                 _list.Controls.Add(more);
             }

@@ -263,7 +263,7 @@ namespace Brimetra.App
             };
             _stack.Controls.Add(_msg);
 
-            var btn = Ui.PrimaryButton(_isEdit ? "确认编辑" : "确认发布", async (_, __) => await Submit(), 140);
+            var btn = Ui.PrimaryButton(_isEdit ? "确认编辑" : "确认发布", async (s, __) => { var b = (Control)s; b.Enabled = false; await Submit(); b.Enabled = true; }, 140);   // 提交中不再受理点击
             btn.Margin = new Padding(0, 16, 0, 0);
             _stack.Controls.Add(btn);
             _stack.Controls.Add(new Panel { Width = 1, Height = 1, Margin = new Padding(0, 0, 0, 20), BackColor = Color.Transparent });
@@ -300,6 +300,7 @@ namespace Brimetra.App
                 { "outlay", _outlay.Text.Trim() },
                 { "detail", _detail.Text.Trim() }
             };
+            if (_isEdit) body["id"] = _id;
             object r;
             if (_isEdit)
                 r = await ApiClient.PostAsync(Prefix + "/edit", body);
@@ -488,7 +489,7 @@ namespace Brimetra.App
             _msg = new Label { Text = "", Font = Theme.FSmall, ForeColor = Theme.Danger, AutoSize = true, Margin = new Padding(0, 8, 0, 0) };
             _stack.Controls.Add(_msg);
 
-            var btn = Ui.PrimaryButton(_isEdit ? "确认编辑" : "确认发布", async (_, __) => await Submit(), 140);
+            var btn = Ui.PrimaryButton(_isEdit ? "确认编辑" : "确认发布", async (s, __) => { var b = (Control)s; b.Enabled = false; await Submit(); b.Enabled = true; }, 140);   // 提交中不再受理点击
             btn.Margin = new Padding(0, 16, 0, 0);
             _stack.Controls.Add(btn);
             _stack.Controls.Add(new Panel { Width = 1, Height = 1, Margin = new Padding(0, 0, 0, 20), BackColor = Color.Transparent });

@@ -16,6 +16,7 @@ namespace Brimetra.App
         private object _current; // {key,name,icon,desc,fieldset,api}
         private readonly List<Dictionary<string, object>> _items = new List<Dictionary<string, object>>();
         private bool _loading;
+        private int _loadSeq;   // 每次请求加一；切换 Tab 后旧请求的响应作废
         private int _page = 1, _pageCount = 1;
         private string _emptyMsg;
         // 渲染时的卡片宽度基准；resize 时与之相差 8px 以上才重渲染
@@ -111,7 +112,7 @@ namespace Brimetra.App
             }
             _page = 1; _pageCount = 1;
             _items.Clear(); _emptyMsg = null;
-            _list.Controls.Clear();
+            Ui.Clear(_list, _more);
             LoadPage(true);
         }
 
@@ -123,17 +124,20 @@ namespace Brimetra.App
 
         private async Task LoadPage(bool reset)
         {
-            if (_loading || _current == null) return;
+            if ((_loading && !reset) || _current == null) return;
             _loading = true;
+            int seq = ++_loadSeq;
             try
             {
                 Dictionary<string, object> req = new Dictionary<string, object>();
                 req["page"] = _page;
                 req["perPage"] = RemoteConfig.PerPage;
                 object resp = await ApiClient.PostAsync(ListPath(_current), req);
+                if (seq != _loadSeq) return;
                 if (reset) { _items.Clear(); _emptyMsg = null; }
                 if (Jx.Int(resp, "code", 0) != 0)
                 {
+                    if (!reset) _page--;   // 加载更多失败：页码退回，下次重取这一页
                     _emptyMsg = Jx.Str(resp, "msg", "加载失败");
                     RenderItems();
                     return;
@@ -146,8 +150,8 @@ namespace Brimetra.App
                 if (list.Count == 0 && _page == 1) _emptyMsg = "暂无数据";
                 RenderItems();
             }
-            catch (Exception ex) { _emptyMsg = "网络错误：" + ex.Message; RenderItems(); }
-            finally { _loading = false; }
+            catch (Exception ex) { if (seq != _loadSeq) return; if (!reset) _page--; _emptyMsg = "网络错误：" + ex.Message; RenderItems(); }
+            finally { if (seq == _loadSeq) _loading = false; }
         }
 
         private void RenderItems()
@@ -156,7 +160,7 @@ namespace Brimetra.App
             if (_current == null) return;
             string menuKey = Jx.Str(_current, "key", "");
             _list.SuspendLayout();
-            _list.Controls.Clear();
+            Ui.Clear(_list, _more);
             foreach (Dictionary<string, object> it in _items)
                 _list.Controls.Add(BuildCard(it, menuKey));
             if (_items.Count == 0 && !string.IsNullOrEmpty(_emptyMsg)) AddInfo(_emptyMsg);

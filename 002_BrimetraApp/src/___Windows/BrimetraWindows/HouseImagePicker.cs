@@ -78,7 +78,7 @@ internal class HouseImagePicker : FlowLayoutPanel
     private void Rebuild()
     {
         SuspendLayout();
-        Controls.Clear();
+        Ui.Clear(this);
         for (var i = 0; i < _urls.Count; i++)
         {
             var idx = i;

@@ -74,7 +74,7 @@ public class ViewBase : UserControl
 
     protected static void ShowMessage(Panel host, string text)
     {
-        host.Controls.Clear();
+        Ui.Clear(host);
         var lbl = new Label
         {
             Text = text, Font = Theme.FBody, ForeColor = Theme.SubText, AutoSize = false, Dock = DockStyle.Top,

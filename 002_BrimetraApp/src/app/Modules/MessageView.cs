@@ -71,7 +71,7 @@ namespace Brimetra.App
         private ChatSession _active;
         private int _historyPage;
         private bool _hasMoreHistory = true;
-        private bool _loadingHistory;
+        private ChatSession _loadingHistory;   // 正在拉历史的会话；切到别的会话不挡它的首屏
         private bool _subscribed;
         private bool _loadingSessions;
         private bool _renderingMessages;
@@ -371,7 +371,7 @@ namespace Brimetra.App
         {
             if (_sessionList == null || _sessionList.IsDisposed) return;
             _sessionList.SuspendLayout();
-            _sessionList.Controls.Clear();
+            Ui.Clear(_sessionList);
             var sessions = MessageStore.Instance.Sessions();
             _sessionSig = SessionSig(sessions);
             int w = Math.Max(200, _sessionList.ClientSize.Width);
@@ -597,7 +597,7 @@ namespace Brimetra.App
             try
             {
             _msgList.SuspendLayout();
-            _msgList.Controls.Clear();
+            Ui.Clear(_msgList, _msgBottomSpacer);
             _renderedMsgKeys.Clear();
 
             if (_active == null)
@@ -698,7 +698,7 @@ namespace Brimetra.App
                     _msgList.SuspendLayout();
                     // drop the placeholder ("暂无消息")
                     if (_renderedMsgKeys.Count == 0 && _msgList.Controls.Count > 0)
-                        _msgList.Controls.Clear();
+                        Ui.Clear(_msgList, _msgBottomSpacer);
                     if (_msgBottomSpacer != null) _msgList.Controls.Remove(_msgBottomSpacer);
                     for (int i = _renderedMsgKeys.Count; i < list.Count; i++)
                     {
@@ -1080,11 +1080,11 @@ namespace Brimetra.App
 
         private async Task LoadHistory(bool append)
         {
-            if (_active == null || _active.Id <= 0 || _loadingHistory) return;
+            if (_active == null || _active.Id <= 0 || ReferenceEquals(_loadingHistory, _active)) return;
             if (!append && _historyPage > 0) return;
             if (!_hasMoreHistory) return;
             var target = _active;
-            _loadingHistory = true;
+            _loadingHistory = target;
             int added = 0;
             try
             {
@@ -1094,6 +1094,7 @@ namespace Brimetra.App
                     {
                         { "session_id", target.Id }, { "page", page }, { "perPage", 20 }
                     });
+                if (!ReferenceEquals(_active, target)) return;   // 已切会话：分页状态归新会话，旧响应不动它
                 if (Jx.Int(r, "code", 0) == 0 && Jx.Get(r, "data") != null)
                 {
                     var rows = ExtractRows(Jx.Get(r, "data"));
@@ -1107,8 +1108,8 @@ namespace Brimetra.App
                 }
                 else _hasMoreHistory = false;
             }
-            catch { _hasMoreHistory = false; }
-            finally { _loadingHistory = false; }
+            catch { if (ReferenceEquals(_active, target)) _hasMoreHistory = false; }
+            finally { if (ReferenceEquals(_loadingHistory, target)) _loadingHistory = null; }
             // Only repaint if still on the same session (avoid repainting after session switch)
             if (!ReferenceEquals(_active, target)) return;
             if (added > 0 || _renderedSessionKey != target.Key)
@@ -1147,7 +1148,7 @@ namespace Brimetra.App
             if (string.IsNullOrWhiteSpace(text)) return;
             _input.Text = "";
             var ok = await MessageStore.Instance.SendText(_active, text.Trim());
-            if (!ok) Ui.Toast("发送失败，请检查网络");
+            if (!ok) { Ui.Toast("发送失败，请检查网络"); if (_input.TextLength == 0) _input.Text = text; }   // 发送失败：把原文放回输入框
             UpdateSendEnabled();
             SyncMessages();
         }

@@ -82,10 +82,10 @@ namespace Brimetra.App
         private async Task LoadInfo()
         {
             _loading = true;
-            _stack.Controls.Clear();
+            Ui.Clear(_stack);
             _stack.Controls.Add(Info("加载中…"));
             var r = await ApiClient.PostAsync(Prefix + "/info", new Dictionary<string, object> { { "id", _id } });
-            _stack.Controls.Clear();
+            Ui.Clear(_stack);
             _loading = false;
             if (Jx.Int(r, "code", 0) != 0 || Jx.Get(r, "data") == null)
             {
@@ -129,7 +129,7 @@ namespace Brimetra.App
         private void Render()
         {
             _stack.SuspendLayout();   // 避免逐个添加控件时反复重排
-            _stack.Controls.Clear();
+            Ui.Clear(_stack);
             if (_menuKey == "house") RenderHouse();
             else if (_menuKey == "carpool") RenderCarpool();
             else if (_menuKey == "operation") RenderLine();

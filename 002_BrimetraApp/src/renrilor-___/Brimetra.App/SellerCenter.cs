@@ -21,6 +21,7 @@ namespace Brimetra.App
         private int _orderPage = 1;
         private int _orderPageCount = 1;
         private bool _ordersLoading;
+        private int _ordersSeq;   // 每次拉订单加一；切 Tab / 筛选后旧请求的响应作废
         private readonly List<Dictionary<string, object>> _orderRows = new List<Dictionary<string, object>>();
         private object _sellerData;
         private bool _joined;
@@ -28,6 +29,10 @@ namespace Brimetra.App
         private int _lastW = -1;
         private Dictionary<string, string> _editForm;
         private readonly string _initialBiz;
+        // 每次渲染共用的字体（Label 不释放自己的 Font，逐次 new 会漏 GDI 句柄）
+        private static readonly Font BalanceFont = new Font("Microsoft YaHei UI", 24, FontStyle.Bold);
+        private static readonly Font NotJoinedIconFont = new Font("Segoe UI Emoji", 30);
+        private static readonly Font EmptyIconFont = new Font("Segoe UI Emoji", 40);
 
         /// <summary>无参构造：默认「民宿」Tab。</summary>
         public SellerCenterView() { }
@@ -185,14 +190,15 @@ namespace Brimetra.App
             _remoteCache.Clear();
             _remoteMsg.Clear();
             _bizLoading = true;
-            _content.Controls.Clear();
+            Ui.Clear(_content);
 
             // API 1（核心）：卖家信息（自身），加载态防止切 Tab 时被 Resize 中途改布局
             _content.Controls.Add(Ui.Text("加载中…", Theme.FBody, Theme.SubText));
             var info = await ApiClient.PostAsync("/villa/seller/info", new Dictionary<string, object> { ["biz_type"] = biz });
+            if (biz != _biz) return;   // 期间已切到别的 Tab：旧响应不渲染
             var data = Jx.Get(info, "data");
             bool joined = Jx.Int(info, "code", 0) == 0 && data != null && Jx.Get(data, "id") != null;
-            _content.Controls.Clear();
+            Ui.Clear(_content);
             _bizLoading = false;
             if (!joined)
             {
@@ -217,7 +223,7 @@ namespace Brimetra.App
             if (Math.Abs(w - _lastW) < 8) return;
             _lastW = w;
             if (_subBuild != null) { ShowSub(_subTitle, _subBuild); return; }
-            _content.Controls.Clear();
+            Ui.Clear(_content);
             if (_joined && _sellerData != null) { RenderHome(_biz, _bizName, _sellerData); RenderOrdersList(); }
             else if (_joinStage && _joinForm != null) RenderJoinForm(_biz, _bizName, RemoteConfig.IndividualAllowed(_biz));
             else RenderNotJoined(_biz, _bizName);
@@ -226,7 +232,7 @@ namespace Brimetra.App
         private void RenderNotJoined(string biz, string name)
         {
             _joinStage = false;
-            _content.Controls.Clear();
+            Ui.Clear(_content);
 
             bool individual = RemoteConfig.IndividualAllowed(biz);
             int cardW = CardWidth();
@@ -237,7 +243,7 @@ namespace Brimetra.App
             var icon = new Label
             {
                 Text = individual ? "🏠" : "🏢",
-                Font = new Font("Segoe UI Emoji", 30),
+                Font = NotJoinedIconFont,
                 AutoSize = false,
                 Size = new Size(64, 64),
                 Location = new Point(24, 30),
@@ -307,7 +313,7 @@ namespace Brimetra.App
         private void RenderJoinForm(string biz, string name, bool individual)
         {
             _joinStage = true;
-            _content.Controls.Clear();
+            Ui.Clear(_content);
             int cardW = CardWidth();
             if (_joinForm == null)
             {
@@ -542,7 +548,7 @@ namespace Brimetra.App
             var lblBalance = new Label
             {
                 Text = balance != null ? Jx.ToStr(balance, "") : "--",
-                Font = new Font("Microsoft YaHei UI", 24, FontStyle.Bold),
+                Font = BalanceFont,
                 ForeColor = Color.White,
                 AutoSize = true,
                 Location = new Point(36, y),
@@ -679,7 +685,7 @@ namespace Brimetra.App
             _subTitle = title;
             _subBuild = build;
             _content.SuspendLayout();
-            _content.Controls.Clear();
+            Ui.Clear(_content);
 
             var header = new FlowLayoutPanel
             {
@@ -778,20 +784,23 @@ namespace Brimetra.App
 
         private async System.Threading.Tasks.Task RefreshOrders(string biz)
         {
-            if (_orderList == null || _ordersLoading) return;
+            if (_orderList == null || (_ordersLoading && _orderPage > 1)) return;
             _ordersLoading = true;
-            _orderList.Controls.Clear();
+            int seq = ++_ordersSeq;
+            Ui.Clear(_orderList);
             _orderList.Controls.Add(Ui.Text("加载中…", Theme.FBody, Theme.SubText));
             try
             {
                 var p = new Dictionary<string, object> { { "type", "seller" }, { "biz_type", biz }, { "page", _orderPage }, { "perPage", 10 } };
                 if (_orderStatus >= 0) p["status"] = _orderStatus;
                 var res = await ApiClient.PostAsync("/villa/order/list", p);
+                if (seq != _ordersSeq) return;
 
                 if (_orderPage <= 1) _orderRows.Clear();
                 _orderInfo = null;
                 if (Jx.Int(res, "code", 0) != 0)
                 {
+                    if (_orderPage > 1) _orderPage--;   // 加载更多失败：页码退回
                     _orderInfo = "加载失败：" + Jx.Str(res, "msg", "");
                     RenderOrdersList();
                     return;
@@ -808,14 +817,14 @@ namespace Brimetra.App
 
                 RenderOrdersList();
             }
-            finally { _ordersLoading = false; }
+            finally { if (seq == _ordersSeq) _ordersLoading = false; }
         }
 
         private void RenderOrdersList()
         {
             if (_orderList == null || _orderList.IsDisposed) return;
             _orderList.SuspendLayout();
-            _orderList.Controls.Clear();
+            Ui.Clear(_orderList);
             int cardW = CardWidth();
             foreach (var o in _orderRows) _orderList.Controls.Add(BuildOrderRow(o, cardW));
             if (_orderRows.Count == 0 && !string.IsNullOrEmpty(_orderInfo))
@@ -1072,7 +1081,7 @@ namespace Brimetra.App
             _subBusy = true;
             try
             {
-                panel.Controls.Clear();
+                Ui.Clear(panel);
                 panel.Controls.Add(Ui.Text("加载中…", Theme.FBody, Theme.SubText));
                 var res = await ApiClient.PostAsync("/villa/house/myList", new Dictionary<string, object> { ["page"] = 1, ["perPage"] = 50 });
                 _houses = new List<KeyValuePair<Dictionary<string, object>, Dictionary<string, object>>>();
@@ -1096,7 +1105,7 @@ namespace Brimetra.App
 
         private void RenderMyHouses(FlowLayoutPanel panel)
         {
-            panel.Controls.Clear();
+            Ui.Clear(panel);
             var bar = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, AutoSize = true, BackColor = Theme.Bg, Margin = new Padding(0, 0, 0, 10) };
             bar.Controls.Add(Ui.PrimaryButton("➕ 发布民宿", (_, __) => AppShell.OpenInline(new HousePublishForm(0)), 130));
             panel.Controls.Add(bar);
@@ -1207,7 +1216,7 @@ namespace Brimetra.App
             _subBusy = true;
             try
             {
-                panel.Controls.Clear();
+                Ui.Clear(panel);
                 panel.Controls.Add(Ui.Text("加载中…", Theme.FBody, Theme.SubText));
                 var res = await ApiClient.PostAsync("/villa/seller/employee/list",
                     new Dictionary<string, object> { ["biz_type"] = _biz, ["page"] = 1, ["perPage"] = 50 });
@@ -1232,7 +1241,7 @@ namespace Brimetra.App
         /// <summary>员工管理：统一「添加员工」卡片（输入用户ID + 添加）+ 员工列表。</summary>
         private void RenderEmployees(FlowLayoutPanel panel)
         {
-            panel.Controls.Clear();
+            Ui.Clear(panel);
 
             // 添加员工卡片（对齐 PC 端员工添加区）
             var add = Ui.Card();
@@ -1264,7 +1273,7 @@ namespace Brimetra.App
                 var empty = Ui.Card();
                 empty.Size = new Size(CardWidth(), 140);
                 empty.Margin = new Padding(0, 0, 0, 12);
-                empty.Controls.Add(new Label { Text = "👥", Font = new Font("Segoe UI Emoji", 40), AutoSize = false, Width = empty.Width, Height = 56, Location = new Point(0, 22), TextAlign = ContentAlignment.MiddleCenter, BackColor = Color.Transparent });
+                empty.Controls.Add(new Label { Text = "👥", Font = EmptyIconFont, AutoSize = false, Width = empty.Width, Height = 56, Location = new Point(0, 22), TextAlign = ContentAlignment.MiddleCenter, BackColor = Color.Transparent });
                 empty.Controls.Add(new Label { Text = "暂无员工", Font = Theme.FBody, ForeColor = Theme.SubText, AutoSize = false, Width = empty.Width, Height = 24, Location = new Point(0, 88), TextAlign = ContentAlignment.MiddleCenter, BackColor = Color.Transparent });
                 content.Controls.Add(empty);
             }
@@ -1334,7 +1343,7 @@ namespace Brimetra.App
             balCard.Controls.Add(new Label { Text = "当前余额", Font = Theme.FBody, ForeColor = Color.FromArgb(230, 255, 255, 255), AutoSize = true, Location = new Point(20, by), BackColor = Color.Transparent });
             by += 24;
             balCard.Controls.Add(new Label { Text = "¥", Font = Theme.FBody, ForeColor = Color.White, AutoSize = true, Location = new Point(20, by + 8), BackColor = Color.Transparent });
-            balCard.Controls.Add(new Label { Text = balStr, Font = new Font("Microsoft YaHei UI", 24, FontStyle.Bold), ForeColor = Color.White, AutoSize = true, Location = new Point(36, by), BackColor = Color.Transparent });
+            balCard.Controls.Add(new Label { Text = balStr, Font = BalanceFont, ForeColor = Color.White, AutoSize = true, Location = new Point(36, by), BackColor = Color.Transparent });
             balCard.Size = new Size(w, balCard.Controls[balCard.Controls.Count - 1].Bottom + 20);
             panel.Controls.Add(balCard);
 
@@ -1427,9 +1436,9 @@ namespace Brimetra.App
             _subBusy = true;
             try
             {
-                panel.Controls.Clear();
+                Ui.Clear(panel);
                 panel.Controls.Add(Ui.Text("加载中…", Theme.FBody, Theme.SubText));
-                var res = await ApiClient.PostAsync(path, new Dictionary<string, object> { ["page"] = 1, ["perPage"] = 50 });
+                var res = await ApiClient.PostAsync(path, new Dictionary<string, object> { ["biz_type"] = _biz, ["page"] = 1, ["perPage"] = 50 });
                 var list = new List<Dictionary<string, object>>();
                 if (Jx.Int(res, "code", 0) != 0) _remoteMsg[path] = "加载失败：" + Jx.Str(res, "msg", "");
                 else
@@ -1453,7 +1462,7 @@ namespace Brimetra.App
         private void RenderRemoteList(FlowLayoutPanel panel, string path, string emptyText,
             Func<Dictionary<string, object>, string[]> map)
         {
-            panel.Controls.Clear();
+            Ui.Clear(panel);
             var content = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, BackColor = Theme.Bg };
             _remoteMsg.TryGetValue(path, out var info);
             if (!string.IsNullOrEmpty(info))

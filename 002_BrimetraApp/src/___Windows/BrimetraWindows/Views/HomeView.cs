@@ -10,6 +10,8 @@ namespace Brimetra.App;
 /// <summary>首页:顶部随机标题 + 功能卡片宫格(按后台导航的分组和顺序)。</summary>
 public class HomeView : ViewBase
 {
+    // 卡片图标共用一个字体（Label 不释放自己的 Font）
+    private static readonly Font IconFont = new Font("Segoe UI Emoji", 22f);
     private Panel _hero;
     private FlowLayoutPanel _menuCards;
 
@@ -77,7 +79,7 @@ public class HomeView : ViewBase
             var desc = info != null ? Jx.Str(info, "desc", "") : (key == "customerservice" ? "咨询与售后支持" : "");
 
             var card = new CardPanel { Size = new Size(250, 92), Margin = new Padding(0, 0, 14, 14), Cursor = Cursors.Hand };
-            var iconLbl = new Label { Text = icon, Font = new Font("Segoe UI Emoji", 22f), AutoSize = false, Width = 60, Height = 60, Location = new Point(16, 16), TextAlign = ContentAlignment.MiddleCenter, BackColor = Color.Transparent };
+            var iconLbl = new Label { Text = icon, Font = IconFont, AutoSize = false, Width = 60, Height = 60, Location = new Point(16, 16), TextAlign = ContentAlignment.MiddleCenter, BackColor = Color.Transparent };
             var nameLbl = new Label { Text = name, Font = Theme.FSubTitle, ForeColor = Theme.Text, AutoSize = true, Location = new Point(82, 20), BackColor = Color.Transparent };
             var descLbl = new Label { Text = desc, Font = Theme.FSmall, ForeColor = Theme.SubText, AutoSize = true, Location = new Point(84, 48), BackColor = Color.Transparent };
             card.Controls.Add(iconLbl);

@@ -398,8 +398,7 @@ namespace Brimetra.App
                         if (string.IsNullOrEmpty(url)) { _msg.ForeColor = Theme.Danger; _msg.Text = "图片上传失败"; continue; }
                         picker.Add(url);
                     }
-                    _msg.ForeColor = Theme.SubText;
-                    _msg.Text = "";
+                    if (_msg.ForeColor != Theme.Danger) { _msg.ForeColor = Theme.SubText; _msg.Text = ""; }   // 有失败项时留着提示
                 }
                 catch (Exception ex) { _msg.ForeColor = Theme.Danger; _msg.Text = "图片上传失败：" + ex.Message; }
                 finally { _busy = false; }
@@ -466,8 +465,8 @@ namespace Brimetra.App
                     images.Add(new Dictionary<string, object> { { "url", u }, { "sort", images.Count }, { "roomIndex", ri } });
             var roomsArr = _rooms.Select(r => r.Collect()).ToList();
 
-            int area;
-            if (!int.TryParse(_area.Text.Trim(), out area)) area = 0;
+            double area;   // 编辑时面积按小数回显（"0.##"），按小数取回
+            if (!double.TryParse(_area.Text.Trim(), out area)) area = 0;
             var data = new Dictionary<string, object>
             {
                 { "title", _title.Text.Trim() },

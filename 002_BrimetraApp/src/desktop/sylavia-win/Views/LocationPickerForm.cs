@@ -320,7 +320,11 @@ namespace Brimetra.App
             _confirmBtn.Enabled = false;
             try
             {
-                if (string.IsNullOrEmpty(MergerName) || string.IsNullOrEmpty(ShortName)) await ResolveCenter();
+                // 移动后的防抖反查还没跑完：等它，再按当前中心反查，地址与坐标一致再回传
+                bool moved = _debounce.Enabled || _resolving;
+                _debounce.Stop();
+                while (_resolving) await Task.Delay(50);
+                if (moved || string.IsNullOrEmpty(MergerName) || string.IsNullOrEmpty(ShortName)) await ResolveCenter();
             }
             catch { }
             finally { _confirmBtn.Enabled = true; }
@@ -450,7 +454,7 @@ namespace Brimetra.App
             int dx = e.X - _dragLast.X, dy = e.Y - _dragLast.Y;
             if (dx == 0 && dy == 0) return;  // 位置未变则跳过
             _dragLast = e.Location;
-            if (Math.Abs(dx) > 1 || Math.Abs(dy) > 1) _movedDuringDrag = true;
+            _movedDuringDrag = true;   // 慢拖每步 1px 也已平移，松开时要通知
             PanByPixels(dx, dy);
         }
 

@@ -145,7 +145,7 @@ namespace Brimetra.App
         {
             if (_list.IsDisposed) return;
             _list.SuspendLayout();
-            _list.Controls.Clear();
+            Ui.Clear(_list);
 
             var msgs = MessageStore.Instance.MessagesForChat(_session);
             if (msgs.Count == 0)
@@ -194,7 +194,7 @@ namespace Brimetra.App
             _input.Text = "";
             // SendText 把消息挂到本窗口的会话
             bool ok = await MessageStore.Instance.SendText(_session, txt.Trim());
-            if (!ok) Ui.Toast("发送失败，请检查网络");
+            if (!ok) { Ui.Toast("发送失败，请检查网络"); if (_input.TextLength == 0) _input.Text = txt; }   // 发送失败：把原文放回输入框
             Render();
         }
 

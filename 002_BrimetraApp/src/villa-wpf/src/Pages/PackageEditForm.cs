@@ -283,7 +283,7 @@ namespace Brimetra.App
                         string url = data != null ? Str(data, "url", Str(data, "path", "")) : "";
                         if (string.IsNullOrEmpty(url)) { _msg.ForeColor = Theme.Danger; _msg.Text = "媒体上传失败"; continue; }
                         if (video) _media.AddVideo(url); else _media.Add(url);
-                        _msg.Text = "";
+                        if (_msg.ForeColor != Theme.Danger) _msg.Text = "";   // 前面有失败项时留着提示
                     }
                 }
                 catch (Exception ex) { _msg.ForeColor = Theme.Danger; _msg.Text = "媒体上传失败：" + ex.Message; }

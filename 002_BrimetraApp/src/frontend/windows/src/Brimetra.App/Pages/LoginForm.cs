@@ -161,7 +161,7 @@ namespace Brimetra.App
             else
             {
                 if (_aId.Text.Trim().Length == 0 || _aPwd.Text.Trim().Length == 0) { Err("请填写账号和密码"); return; }
-                resp = await AuthStore.LoginSystem(_aId.Text.Trim(), _aPwd.Text.Trim());
+                resp = await AuthStore.LoginSystem(_aId.Text.Trim(), _aPwd.Text);   // 密码按原样，与注册一致
             }
             var dic = resp as Dictionary<string, object>;
             if (dic != null && Jx.Int(dic, "code") == 0)
