@@ -71,6 +71,12 @@ namespace Brimetra.Tests
                     Gui.Call(view, "SelectSession", s);
                     Gui.Pump(() => Gui.Field<int>(view, "_historyPage") == 1 && Gui.Field<bool>(view, "_hasMoreHistory"));
                     Assert.True(row.IsDisposed);   // 会话列表重渲染释放旧行
+                    Gui.Call(view, "LoadHistory", true);   // 第二页还在路上就切到客服会话
+                    var toCs = (System.Threading.Tasks.Task)Gui.Call(view, "SelectSession", cs);
+                    Gui.Pump(() => toCs.IsCompleted);
+                    Assert.Equal(1, Gui.Field<int>(view, "_historyPage"));   // 客服会话拉了自己的首屏，旧响应不改它的分页
+                    Gui.Call(view, "SelectSession", s);
+                    Gui.Pump(() => Gui.Field<int>(view, "_historyPage") == 1 && Gui.Field<bool>(view, "_hasMoreHistory"));
                     Gui.Call(view, "LoadHistory", true);
                     Gui.Pump(() => Gui.Field<int>(view, "_historyPage") == 2 && !Gui.Field<bool>(view, "_hasMoreHistory"));
                     var bubble = Gui.Field<FlowLayoutPanel>(view, "_msgList").Controls[0];

@@ -31,6 +31,7 @@ namespace Brimetra.Tests
         [Fact]
         public void StatusTabsFilterAndCancelMovesToCancelled() => Gui.Run(() =>
         {
+            for (int i = 0; i < 21; i++) Book();   // 三页以上
             int id = Book();
             using (var host = new Form { Size = new Size(1000, 700) })
             {
@@ -54,6 +55,17 @@ namespace Brimetra.Tests
                 Gui.Button(host, "取消").PerformClick();   // 最新的订单在最前
                 Gui.Pump(() => Jx.Int(Order(id), "status") == 2);
                 Gui.Pump(() => !rows.Any(o => Jx.Int(o, "id") == id));
+
+                Gui.Button(host, "全部").PerformClick();
+                Gui.Pump(() => rows.Count == 10);
+                var more = Gui.Button(host, "加载更多");
+                more.PerformClick(); more.PerformClick();   // 连点两下
+                Gui.Pump(() => rows.Count == 20);
+                Gui.Pump(() => Gui.Button(host, "加载更多") != null);
+                Gui.Button(host, "加载更多").PerformClick();
+                var all = _stub.Read(st => st.Orders.Where(o => Jx.Int(o, "userId") == 1001).Select(o => Jx.Int(o, "id")).OrderByDescending(x => x).Take(30).ToList());
+                Gui.Pump(() => rows.Count == all.Count);
+                Assert.Equal(all, rows.Select(o => Jx.Int(o, "id")));   // 没有跳过的页
             }
         });
 
