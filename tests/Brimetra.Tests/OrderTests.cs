@@ -57,7 +57,7 @@ namespace Brimetra.Tests
                 Gui.Pump(() => !rows.Any(o => Jx.Int(o, "id") == id));
 
                 Gui.Button(host, "全部").PerformClick();
-                Gui.Pump(() => rows.Count == 10);
+                Gui.Pump(() => rows.Count == 10 && !Gui.Field<bool>(view, "_loading"));
                 var more = Gui.Button(host, "加载更多");
                 more.PerformClick(); more.PerformClick();   // 连点两下
                 Gui.Pump(() => rows.Count == 20);
