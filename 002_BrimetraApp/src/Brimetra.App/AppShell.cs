@@ -85,14 +85,7 @@ namespace Brimetra.App
             catch (Exception e) { Log.Error("页面加载失败 " + key, e); Ui.Toast("页面加载失败：" + e.Message); }
         }
 
-        private void ClearContent()
-        {
-            foreach (Control c in _content.Controls.Cast<Control>().ToList())
-            {
-                _content.Controls.Remove(c);
-                c.Dispose();
-            }
-        }
+        private void ClearContent() => Ui.Clear(_content);
 
         // 导航 key → 页面；数字托付两项打开窗体，不换页面
         private static ViewBase CreateView(string key)
