@@ -110,7 +110,7 @@ namespace Brimetra.App
             }
         }
 
-        /// <summary>内容区当前可用宽度（计划书：按窗口变化自适应，而非固定 600）。</summary>
+        /// <summary>内容区当前可用宽度（按窗口变化自适应，而非固定 600）。</summary>
         private int CardWidth()
         {
             if (_content == null) return 600;
@@ -192,7 +192,7 @@ namespace Brimetra.App
             _bizLoading = true;
             Ui.Clear(_content);
 
-            // API 1（核心）：卖家信息（自身），加载态防止切 Tab 时被 Resize 中途改布局
+            // 卖家信息（自身），加载态防止切 Tab 时被 Resize 中途改布局
             _content.Controls.Add(Ui.Text("加载中…", Theme.FBody, Theme.SubText));
             var info = await ApiClient.PostAsync("/villa/seller/info", new Dictionary<string, object> { ["biz_type"] = biz });
             if (biz != _biz) return;   // 期间已切到别的 Tab：旧响应不渲染
@@ -211,7 +211,7 @@ namespace Brimetra.App
             RenderHome(biz, name, data);
             _lastW = CardWidth();
 
-            // API 4（核心）：订单管理（与 PC 端同布局，只是数据只查当前 biz）
+            // 订单管理（与 PC 端同布局，只是数据只查当前 biz）
             await LoadOrders(biz);
         }
 
@@ -302,7 +302,7 @@ namespace Brimetra.App
 
         #endregion
 
-        #region 入驻流程（计划书切补 #2：前端入驻提交）
+        #region 入驻流程（前端入驻提交）
 
         /// <summary>当前 biz 的入驻申请字段草稿（切 Tab 时重置）。</summary>
         private Dictionary<string, string> _joinForm;
@@ -325,7 +325,7 @@ namespace Brimetra.App
                 };
             }
             int sellerType = int.TryParse(_joinForm["sellerType"], out var st) ? st : 1;
-            if (!individual) sellerType = 2;          // 该 biz 强制企业（补充 #2.3）
+            if (!individual) sellerType = 2;          // 该 biz 强制企业
             if (sellerType != 2) sellerType = 1;
             bool company = sellerType == 2;
 
@@ -569,10 +569,10 @@ namespace Brimetra.App
             main.Size = new Size(cardW, btnList.Bottom + 20);
             _content.Controls.Add(main);
 
-            // 入口 A：卖家信息 → 原地二级视图
+            // 卖家信息 → 原地二级视图
             _content.Controls.Add(EntryRow("👤 卖家信息", () => ShowSub("卖家信息", p => BuildSellerInfo(p, data))));
 
-            // 入口 B/C：角色定制（状态=已上架）。Villa 区分
+            // 角色定制（状态=已上架）。Villa 区分
             // 「发布新房屋 / 我的房屋→云端列表」；
             // Trip/Attraction 与 PC villa_seller_centre 一致只给「查看/管理」。
             if (status == 1)
@@ -609,7 +609,7 @@ namespace Brimetra.App
                 _content.Controls.Add(rolePanel);
             }
 
-            // 入口 D：员工管理
+            // 员工管理
             _content.Controls.Add(EntryRow("👥 员工管理", () => ShowSub("员工管理", p => BuildEmployees(p))));
 
             // 订单管理：本 Tab 卖家的订单（状态筛选+列表，对齐 PC 端）
@@ -864,14 +864,14 @@ namespace Brimetra.App
             return card;
         }
 
-        /// <summary>卖家信息（计划书切补 #1：驳回原因语义区分 + 编辑表单）。</summary>
+        /// <summary>卖家信息（驳回原因语义区分 + 编辑表单）。</summary>
         private void BuildSellerInfo(FlowLayoutPanel panel, object data)
         {
             var d = Jx.Map(data);
             int sellerStatus = Jx.Int(d, "status", 0);
             if (sellerStatus != 1)
             {
-                // 待审核(0) / 已拒绝(2) 须友好提示，不可直接暴露字段空白（补充 #1.3）
+                // 待审核(0) / 已拒绝(2) 须友好提示，不可直接暴露字段空白
                 bool rejected = sellerStatus == 2;
                 var tip = Ui.Card();
                 tip.Margin = new Padding(0, 0, 0, 12);
