@@ -240,7 +240,7 @@ namespace Brimetra.App
                     _queryStatus = val;
                     foreach (Button x in tabBtns)
                     {
-                        bool a = (object)x == (object)b;
+                        bool a = x == b;
                         x.BackColor = a ? Theme.Primary : Color.White;
                         x.ForeColor = a ? Color.White : Theme.SubText;
                     }

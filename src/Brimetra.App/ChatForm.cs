@@ -162,7 +162,7 @@ namespace Brimetra.App
             foreach (var m in msgs) _list.Controls.Add(BuildBubble(m));
 
             _list.ResumeLayout();
-            _list.ScrollControlIntoView(_list.Controls.Count > 0 ? _list.Controls[_list.Controls.Count - 1] : (Control)_list);
+            _list.ScrollControlIntoView(_list.Controls.Count > 0 ? _list.Controls[_list.Controls.Count - 1] : _list);
         }
 
         private Control BuildBubble(ChatMessage m)

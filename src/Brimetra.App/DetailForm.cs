@@ -98,7 +98,7 @@ namespace Brimetra.App
             else if (data != null && Jx.Get(data, "operation") != null) _info = Jx.Map(Jx.Get(data, "operation"));
             else if (data != null && Jx.Get(data, "cabin") != null) _info = Jx.Map(Jx.Get(data, "cabin"));
             else if (data != null && Jx.Get(data, "house") != null) _info = Jx.Map(Jx.Get(data, "house"));
-            else _info = data != null ? (Dictionary<string, object>)Jx.Map(data) : new Dictionary<string, object>();
+            else _info = data != null ? Jx.Map(data) : new Dictionary<string, object>();
             if (_menuKey == "house") await LoadPackages();
             Render();
         }

@@ -252,7 +252,7 @@ namespace Brimetra.App
             _submitBtn = Ui.PrimaryButton(_isEdit ? "确认编辑" : "确认发布", async (s, ev) => await Submit(), 150);
             _submitBtn.Margin = new Padding(0, 14, 0, 0);
             _stack.Controls.Add(_submitBtn);
-            _stack.Controls.Add(new System.Windows.Forms.Panel { Width = 1, Height = 1, Margin = new Padding(0, 0, 0, 20), BackColor = Color.Transparent });
+            _stack.Controls.Add(new Panel { Width = 1, Height = 1, Margin = new Padding(0, 0, 0, 20), BackColor = Color.Transparent });
 
             StretchFields();   // 首屏按当前窗口宽铺满
         }

@@ -610,7 +610,7 @@ namespace Brimetra.App
                 if (_inflight.Contains(key) || _cache.ContainsKey(key)) return;
                 _inflight.Add(key);
             }
-            System.Drawing.Image img = null;
+            Image img = null;
             try
             {
                 img = await FetchTileAsync(type, x, y, z).ConfigureAwait(false);
@@ -630,7 +630,7 @@ namespace Brimetra.App
             catch { if (img != null) img.Dispose(); }
         }
 
-        private void StoreTile(string key, System.Drawing.Image img)
+        private void StoreTile(string key, Image img)
         {
             lock (_inflight) { _inflight.Remove(key); }
             if (_disposed) { if (img != null) img.Dispose(); return; }
@@ -659,7 +659,7 @@ namespace Brimetra.App
             }
         }
 
-        private static async System.Threading.Tasks.Task<System.Drawing.Image> FetchTileAsync(string type, int x, int y, int z)
+        private static async Task<Image> FetchTileAsync(string type, int x, int y, int z)
         {
             string appToken = null;
             try
@@ -668,7 +668,7 @@ namespace Brimetra.App
             }
             catch { }
             string url = Geo.TileUrl(Env.ApiBase, type, x, y, z);
-            using (var req = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, url))
+            using (var req = new HttpRequestMessage(HttpMethod.Get, url))
             {
                 if (!string.IsNullOrEmpty(appToken))
                 {
@@ -681,8 +681,8 @@ namespace Brimetra.App
                     byte[] bytes = await resp.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
                     if (bytes == null || bytes.Length == 0) return null;
                     using (var ms = new System.IO.MemoryStream(bytes))
-                    using (var tmp = System.Drawing.Image.FromStream(ms))
-                        return new System.Drawing.Bitmap(tmp);  // 克隆，脱离原 Stream
+                    using (var tmp = Image.FromStream(ms))
+                        return new Bitmap(tmp);  // 克隆，脱离原 Stream
                 }
             }
         }

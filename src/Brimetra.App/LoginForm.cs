@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Threading.Tasks;
 using Brimetra.Core;
-using Brimetra.App;
 
 namespace Brimetra.App
 {
@@ -150,7 +149,7 @@ namespace Brimetra.App
             if (mode == 0)
             {
                 if (_mMobile.Text.Trim().Length != 11 || _mCode.Text.Trim().Length == 0) { Err("请填写手机号和验证码"); return; }
-                if (!int.TryParse(_mCode.Text.Trim(), out var mcv)) { Err("验证码格式错误"); return; }
+                if (!int.TryParse(_mCode.Text.Trim(), out _)) { Err("验证码格式错误"); return; }
                 resp = await AuthStore.LoginMobile(_mMobile.Text.Trim(), _mCode.Text.Trim());
             }
             else if (mode == 1)

@@ -55,16 +55,15 @@ namespace Brimetra.App
             };
             if (_menus.Length > 1)
             {
-                foreach (object menuObj in _menus)
+                foreach (object m in _menus)
                 {
-                    if (menuObj == null) continue;
-                    object m = menuObj;
+                    if (m == null) continue;
                     Button b = new Button
                     {
                         Text = Jx.Str(m, "icon", "•") + " " + Jx.Str(m, "name", Jx.Str(m, "key", "")),
                         Font = Theme.FBody, FlatStyle = FlatStyle.Flat,
                         AutoSize = false, Width = 130, Height = 32, Margin = new Padding(0, 0, 10, 0),
-                        Cursor = Cursors.Hand, BackColor = System.Drawing.Color.White, ForeColor = Theme.SubText
+                        Cursor = Cursors.Hand, BackColor = Color.White, ForeColor = Theme.SubText
                     };
                     b.FlatAppearance.BorderColor = Theme.Border;
                     b.Click += (s, e) => SelectMenu(m, b);
@@ -86,8 +85,7 @@ namespace Brimetra.App
                 Button first = null;
                 if (_tabBar.Controls.Count > 0 && ((FlowLayoutPanel)_tabBar.Controls[0]).Controls.Count > 0)
                 {
-                    System.Windows.Forms.Control c0 = ((FlowLayoutPanel)_tabBar.Controls[0]).Controls[0];
-                    first = c0 as Button;
+                    first = ((FlowLayoutPanel)_tabBar.Controls[0]).Controls[0] as Button;
                 }
                 SelectMenu(_menus[0], first);
             }
@@ -99,14 +97,14 @@ namespace Brimetra.App
             // highlight selected tab
             if (_tabBar.Controls.Count > 0)
             {
-                foreach (System.Windows.Forms.Control c in ((FlowLayoutPanel)_tabBar.Controls[0]).Controls)
+                foreach (Control c in ((FlowLayoutPanel)_tabBar.Controls[0]).Controls)
                 {
                     Button b = c as Button;
                     if (b != null)
                     {
                         bool sel = ReferenceEquals(b, btn);
-                        b.BackColor = sel ? Theme.Primary : System.Drawing.Color.White;
-                        b.ForeColor = sel ? System.Drawing.Color.White : Theme.SubText;
+                        b.BackColor = sel ? Theme.Primary : Color.White;
+                        b.ForeColor = sel ? Color.White : Theme.SubText;
                     }
                 }
             }
@@ -166,7 +164,7 @@ namespace Brimetra.App
             if (_items.Count == 0 && !string.IsNullOrEmpty(_emptyMsg)) AddInfo(_emptyMsg);
             RebuildMore();
             // 一像素占位：给最后一张卡片留出尾距
-            _list.Controls.Add(new Panel { Width = 1, Height = 1, Margin = new Padding(0, 0, 0, 12), BackColor = System.Drawing.Color.Transparent });
+            _list.Controls.Add(new Panel { Width = 1, Height = 1, Margin = new Padding(0, 0, 0, 12), BackColor = Color.Transparent });
             // 卡片宽度 = 可视宽度 - 滚动条宽度 - 内边距，最小 600
             int cardW = _list.Width - SystemInformation.VerticalScrollBarWidth - _list.Padding.Horizontal;
             _lastW = Math.Max(600, cardW);
@@ -312,7 +310,7 @@ namespace Brimetra.App
             // 编辑 + 详情右对齐，从卡片右边界回退
             void RepositionActions()
             {
-                foreach (System.Windows.Forms.Control c in flActions.Controls) c.Margin = new Padding(4, 4, 0, 4);
+                foreach (Control c in flActions.Controls) c.Margin = new Padding(4, 4, 0, 4);
                 if (flActions.Controls.Count > 0) flActions.Controls[flActions.Controls.Count - 1].Margin = new Padding(4, 4, 0, 4);
                 flActions.PerformLayout();
                 int right = card.Width - 16;      // 16 = card inner right edge (matches title x=16)

@@ -518,7 +518,7 @@ namespace Brimetra.App
         {
             _active = null;
             Notifier.InConversation = false;
-            MessageStore.Instance.SetActiveSession((ChatSession)null);
+            MessageStore.Instance.SetActiveSession(null);
             UpdateChatHeader();
             RenderMessages();
         }
@@ -953,8 +953,7 @@ namespace Brimetra.App
         /// <summary>Avatar URL（sender-resolved; fallback is the counterpart avatar）</summary>
         private string MsgAvatar(ChatMessage m)
         {
-            string _ignored;
-            return MsgAvatar(m, out _ignored);
+            return MsgAvatar(m, out _);
         }
 
         private string MsgAvatar(ChatMessage m, out string fallback)
@@ -965,13 +964,12 @@ namespace Brimetra.App
             if (m.Mine)
                 return BuildAvatar(string.IsNullOrEmpty(m.SenderAvatar)
                     ? AuthStore.Avatar : m.SenderAvatar);
-            var s = _active;
-            if (s == null)
+            if (cur == null)
                 return BuildAvatar(m.SenderAvatar);
 
             string sdType = m.SenderType ?? "";
-            string ct = s.ChannelType ?? "";
-            bool isSeller = s.UserId > 0 && s.UserId == AuthStore.Uid;
+            string ct = cur.ChannelType ?? "";
+            bool isSeller = cur.UserId > 0 && cur.UserId == AuthStore.Uid;
             if (!isSeller)
             {
                 // Buyer-side sessions (ch=seller / ch=cs)
@@ -1121,9 +1119,9 @@ namespace Brimetra.App
         private static List<Dictionary<string, object>> ExtractRows(object data)
         {
             var list = new List<Dictionary<string, object>>();
-            if (data is object[])
+            if (data is object[] array)
             {
-                foreach (var o in (object[])data)
+                foreach (var o in array)
                 {
                     var m = Jx.Map(o);
                     if (m != null) list.Add(m);
@@ -1226,7 +1224,7 @@ namespace Brimetra.App
             if (disposing && _subscribed)
             {
                 MessageStore.Instance.Changed -= OnChanged;
-                MessageStore.Instance.SetActiveSession((ChatSession)null);
+                MessageStore.Instance.SetActiveSession(null);
                 Notifier.InConversation = false;
                 if (_onlineTimer != null) _onlineTimer.Stop();
                 _tip.Dispose();
@@ -1263,7 +1261,7 @@ namespace Brimetra.App
         /// </summary>
         private class NoBarFlow : FlowLayoutPanel
         {
-            [System.Runtime.InteropServices.DllImport("user32.dll")]
+            [DllImport("user32.dll")]
             static extern int ShowScrollBar(IntPtr hWnd, int wBar, bool bShow);
 
             bool _hiding;

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Threading.Tasks;
 using Brimetra.Core;
-using Brimetra.App;
 
 namespace Brimetra.App
 {

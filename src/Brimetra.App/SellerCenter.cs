@@ -135,7 +135,7 @@ namespace Brimetra.App
                 Width = 120,
                 Height = 32,
                 Margin = new Padding(0, 4, 10, 0),
-                Cursor = System.Windows.Forms.Cursors.Hand,
+                Cursor = Cursors.Hand,
                 BackColor = Color.White,
                 ForeColor = Theme.SubText,
                 FlatAppearance = { BorderColor = Theme.Border },
@@ -502,7 +502,7 @@ namespace Brimetra.App
                 Size = new Size(width, 66),
                 Location = new Point(x, y),
                 BackColor = active ? Color.FromArgb(26, 24, 144, 255) : Color.White,
-                Cursor = System.Windows.Forms.Cursors.Hand,
+                Cursor = Cursors.Hand,
             };
             p.Paint += (_, e) =>
             {
@@ -538,7 +538,7 @@ namespace Brimetra.App
             main.BackColor = Theme.Primary;
             main.BorderColor = Theme.Primary;
             main.Margin = new Padding(0, 0, 0, 12);
-            main.Cursor = System.Windows.Forms.Cursors.Hand;
+            main.Cursor = Cursors.Hand;
             main.Click += (_, __) => ShowSub("卖家信息", p => BuildSellerInfo(p, data));
 
             int y = 16;
@@ -631,7 +631,7 @@ namespace Brimetra.App
                 ForeColor = Color.White,
                 BackColor = Color.FromArgb(66, 150, 120),
                 FlatStyle = FlatStyle.Flat,
-                Cursor = System.Windows.Forms.Cursors.Hand,
+                Cursor = Cursors.Hand,
             };
             b.FlatAppearance.BorderSize = 0;
             b.FlatAppearance.MouseOverBackColor = Color.FromArgb(76, 165, 133);
@@ -646,7 +646,7 @@ namespace Brimetra.App
             var row = Ui.Card();
             row.Size = new Size(cardWidth, 52);
             row.Margin = new Padding(0, 0, 0, 10);
-            row.Cursor = System.Windows.Forms.Cursors.Hand;
+            row.Cursor = Cursors.Hand;
             row.Controls.Add(new Label
             {
                 Text = text,
@@ -739,7 +739,7 @@ namespace Brimetra.App
                 var b = new Button
                 {
                     Text = names[i], Font = Theme.FSmall, FlatStyle = FlatStyle.Flat, AutoSize = false, Width = 84, Height = 30,
-                    Margin = new Padding(0, 0, 8, 0), Cursor = System.Windows.Forms.Cursors.Hand,
+                    Margin = new Padding(0, 0, 8, 0), Cursor = Cursors.Hand,
                     BackColor = val == _orderStatus ? Theme.Primary : Color.White,
                     ForeColor = val == _orderStatus ? Color.White : Theme.SubText,
                 };
@@ -1296,7 +1296,7 @@ namespace Brimetra.App
                     card.Controls.Add(avatar);
                     card.Controls.Add(new Label { Text = "用户ID: " + uid, Font = Theme.FBody, ForeColor = Theme.Text, AutoSize = true, Location = new Point(72, 16), BackColor = Color.Transparent });
                     card.Controls.Add(new Label { Text = "员工ID: " + empId, Font = Theme.FSmall, ForeColor = Theme.SubText, AutoSize = true, Location = new Point(72, 42), BackColor = Color.Transparent });
-                    var del = new Button { Text = "删除", Font = Theme.FSmall, ForeColor = Color.FromArgb(229, 57, 53), BackColor = Color.White, FlatStyle = FlatStyle.Flat, Size = new Size(72, 30), Cursor = System.Windows.Forms.Cursors.Hand };
+                    var del = new Button { Text = "删除", Font = Theme.FSmall, ForeColor = Color.FromArgb(229, 57, 53), BackColor = Color.White, FlatStyle = FlatStyle.Flat, Size = new Size(72, 30), Cursor = Cursors.Hand };
                     del.FlatAppearance.BorderColor = Color.FromArgb(229, 57, 53);
                     del.Click += async (_, __) =>
                     {
@@ -1353,7 +1353,7 @@ namespace Brimetra.App
             int y = 16;
             amtCard.Controls.Add(new Label { Text = "提现金额", Font = Theme.FSubTitle, ForeColor = Theme.Text, AutoSize = true, Location = new Point(20, y), BackColor = Color.Transparent });
             y += 32;
-            var amount = Ui.Input("", false, System.Math.Max(240, w - 40));
+            var amount = Ui.Input("", false, Math.Max(240, w - 40));
             amount.Location = new Point(20, y);
             amtCard.Controls.Add(amount);
             amtCard.Size = new Size(w, amount.Bottom + 20);

@@ -106,7 +106,7 @@ namespace Brimetra.App
             card.Controls.Add(btnAbout);
             var about = new Label
             {
-                Text = "\u4E03\u5BB6\u5761\u5DE5\u4F5C\u53F0\u3000v" + Updater.CurrentVersionText + "\n\u6570\u636E\u76EE\u5F55\uFF1A" + Brimetra.Core.Log.Dir,
+                Text = "\u4E03\u5BB6\u5761\u5DE5\u4F5C\u53F0\u3000v" + Updater.CurrentVersionText + "\n\u6570\u636E\u76EE\u5F55\uFF1A" + Log.Dir,
                 Font = Theme.FSmall, ForeColor = Theme.SubText, AutoSize = true,
                 MaximumSize = new Size(360, 0),
                 Location = new Point(26, 322), BackColor = Color.Transparent
@@ -180,7 +180,7 @@ namespace Brimetra.App
                 dlg.Controls.Add(lblBody);
                 dlg.Controls.Add(btn);
                 dlg.ClientSize = new Size(460, btn.Bottom + 24);
-                dlg.ShowDialog(FindForm() ?? (IWin32Window)Ui.Main);
+                dlg.ShowDialog(FindForm() ?? Ui.Main);
             }
         }
     }

@@ -102,7 +102,7 @@ namespace Brimetra.App
             _location.Text = string.Join(" ", new[] { _province, _city, _district, _locationName }.Where(x => !string.IsNullOrEmpty(x))) + (_lng > 0 ? $"（{_lng}, {_lat}）" : "");
         }
 
-        private async System.Threading.Tasks.Task Load()
+        private async Task Load()
         {
             var r = await ApiClient.GetAsync("/trust/record/my/info", new Dictionary<string, object> { { "trust_id", _trustId } });
             if (Jx.Int(r, "code") != 0) { Ui.Toast(Jx.Str(r, "msg", "加载失败")); return; }
@@ -124,7 +124,7 @@ namespace Brimetra.App
             _repos.Lines = Jx.GetList(content, "repositories").Select(x => { var m = Jx.Map(x) ?? new Dictionary<string, object>(); return S(Jx.Get(m, "url")) + "|" + S(Jx.Get(m, "note")); }).Where(x => x.Split('|')[0].Length > 0).ToArray();
         }
 
-        private async System.Threading.Tasks.Task Save()
+        private async Task Save()
         {
             var title = _title.Text.Trim();
             var body = _body.Text.Trim();
@@ -218,7 +218,7 @@ namespace Brimetra.App
             catch { Ui.Toast("复制失败，请手动选择文本复制"); }
         }
 
-        private async System.Threading.Tasks.Task Query()
+        private async Task Query()
         {
             var no = _no.Text.Trim();
             if (no.Length != 32) { Ui.Toast("请输入 32 位公开编号"); return; }

@@ -421,7 +421,7 @@ namespace Brimetra.Core
             {
                 string[] seg = (token ?? "").Split(new char[] { '.' });
                 if (seg.Length < 2) return null;
-                string json = System.Text.Encoding.UTF8.GetString(Base64UrlDecode(seg[1]));
+                string json = Encoding.UTF8.GetString(Base64UrlDecode(seg[1]));
                 object obj = Json.Parse(json);
                 if (obj == null || Jx.Get(obj, "exp") == null) return null;
                 return Jx.Long(obj, "exp", 0);
