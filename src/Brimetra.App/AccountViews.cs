@@ -90,11 +90,11 @@ namespace Brimetra.App
             }
             if (_online)
             {
-                int e2 = Math.Max(9, d / 4), w = 2;
-                Rectangle ring = new Rectangle(Width - e2 - 2, Height - e2 - 2, e2, e2);
+                int dot = Math.Max(9, d / 4), border = 2;
+                Rectangle ring = new Rectangle(Width - dot - 2, Height - dot - 2, dot, dot);
                 using (SolidBrush wh = new SolidBrush(Color.White)) { g.FillEllipse(wh, ring); }
-                Rectangle g2 = new Rectangle(ring.X + w, ring.Y + w, ring.Width - w * 2, ring.Height - w * 2);
-                using (SolidBrush green = new SolidBrush(Color.FromArgb(7, 193, 96))) { g.FillEllipse(green, g2); }
+                Rectangle inner = new Rectangle(ring.X + border, ring.Y + border, ring.Width - border * 2, ring.Height - border * 2);
+                using (SolidBrush green = new SolidBrush(Color.FromArgb(7, 193, 96))) { g.FillEllipse(green, inner); }
             }
         }
 

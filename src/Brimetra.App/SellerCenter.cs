@@ -43,7 +43,7 @@ namespace Brimetra.App
         /// <inheritdoc />
         public override async System.Threading.Tasks.Task LoadAsync()
         {
-            var header = InitPage("", "");
+            var body = InitPage("", "");
 
             // Tab 栏（第二级导航，实心高亮，对应 el-menu mode=horizontal）
             _tabs = new FlowLayoutPanel
@@ -66,8 +66,8 @@ namespace Brimetra.App
                 Padding = new Padding(0, 8, 0, 8),
             };
 
-            header.Controls.Add(_content);
-            header.Controls.Add(_tabs);
+            body.Controls.Add(_content);
+            body.Controls.Add(_tabs);
 
             // 按后台 bizType 排序渲染 Tab
             var order = RemoteConfig.BizTypeOrder;

@@ -121,11 +121,11 @@ namespace Brimetra.App
             logout.BringToFront();
 
             // 卡片高度 = 所有控件最下沿 + 底部内边距
-            bool inReps = false;
-            EventHandler reps = delegate
+            bool relayingOut = false;
+            EventHandler relayout = delegate
             {
-                if (inReps) return;
-                inReps = true;
+                if (relayingOut) return;
+                relayingOut = true;
                 try
                 {
                     logout.Location = new Point(card.Width - 156, about.Bottom + 8);
@@ -134,17 +134,17 @@ namespace Brimetra.App
                     int desired = bottom + 16;
                     if (card.Height != desired) card.Height = desired;
                 }
-                finally { inReps = false; }
+                finally { relayingOut = false; }
             };
-            card.Resize += reps;
-            card.Layout += (_, lv) => reps(_, lv);
+            card.Resize += relayout;
+            card.Layout += (s, e) => relayout(s, e);
             // body 宽度每次外层布局时重算，避免侧栏折叠 / 主窗口最大化时闭包中的宽度已过期
             body.Resize += (_, __) =>
             {
                 card.Width = CardInnerWidth();
-                reps(card, EventArgs.Empty);
+                relayout(card, EventArgs.Empty);
             };
-            reps(card, EventArgs.Empty);
+            relayout(card, EventArgs.Empty);
             body.Controls.Add(card);
             return Task.CompletedTask;
         }
@@ -158,7 +158,7 @@ namespace Brimetra.App
                 MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false
             })
             {
-                var titleRun = TextRenderer.MeasureText("normevia", Theme.FTitle);
+                var titleSize = TextRenderer.MeasureText("normevia", Theme.FTitle);
                 var lblTitle = new Label
                 {
                     Text = "normevia", Font = Theme.FTitle, ForeColor = Theme.Text, AutoSize = true,
@@ -171,7 +171,7 @@ namespace Brimetra.App
                 {
                     Text = body, Font = Theme.FBody, ForeColor = Theme.SubText, AutoSize = false,
                     Size = new Size(contentWidth, bodyH),
-                    Location = new Point(24, 20 + titleRun.Height + 10), BackColor = Color.Transparent
+                    Location = new Point(24, 20 + titleSize.Height + 10), BackColor = Color.Transparent
                 };
                 var btn = Ui.PrimaryButton("知道了", (_, __) => dlg.Close(), 100);
                 btn.Location = new Point(436 - btn.Width, lblBody.Bottom + 18);

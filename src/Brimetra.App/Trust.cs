@@ -65,7 +65,7 @@ namespace Brimetra.App
             AddRow(body, "资料地址（每行：地址|说明）", _repos, ref y, 58);
             body.AutoScrollMinSize = new Size(0, y + 72);
 
-            if (trustId > 0) Load();
+            if (trustId > 0) LoadRecord();
         }
 
         private void AddRow(Panel host, string label, Control control, ref int y, int height)
@@ -102,7 +102,7 @@ namespace Brimetra.App
             _location.Text = string.Join(" ", new[] { _province, _city, _district, _locationName }.Where(x => !string.IsNullOrEmpty(x))) + (_lng > 0 ? $"（{_lng}, {_lat}）" : "");
         }
 
-        private async Task Load()
+        private async Task LoadRecord()
         {
             var r = await ApiClient.GetAsync("/trust/record/my/info", new Dictionary<string, object> { { "trust_id", _trustId } });
             if (Jx.Int(r, "code") != 0) { Ui.Toast(Jx.Str(r, "msg", "加载失败")); return; }
@@ -146,7 +146,7 @@ namespace Brimetra.App
                 if (!url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) { Ui.Toast("资料地址需以 http:// 或 https:// 开头"); return; }
                 repos.Add(new Dictionary<string, object> { { "url", url }, { "note", parts.Length > 1 ? parts[1].Trim() : "" } });
             }
-            var body2 = new Dictionary<string, object>
+            var data = new Dictionary<string, object>
             {
                 { "title", title },
                 { "body", body },
@@ -161,8 +161,8 @@ namespace Brimetra.App
                 { "lng", _lng },
                 { "lat", _lat }
             };
-            if (_trustId > 0) body2["trust_id"] = _trustId;
-            var r = await ApiClient.PostAsync(_trustId > 0 ? "/trust/record/update" : "/trust/record/create", body2);
+            if (_trustId > 0) data["trust_id"] = _trustId;
+            var r = await ApiClient.PostAsync(_trustId > 0 ? "/trust/record/update" : "/trust/record/create", data);
             if (Jx.Int(r, "code") != 0) { Ui.Toast(Jx.Str(r, "msg", "保存失败")); return; }
             DialogResult = DialogResult.OK; Close();
         }
