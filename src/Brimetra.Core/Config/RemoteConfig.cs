@@ -208,7 +208,7 @@ namespace Brimetra.Core
                 return t;
             }
         }
-        public static string AppTitle { get { var t = Titles; return t.Count > 0 ? t[0] : "七家坡工作台"; } }
+        public static string AppTitle { get { var t = Titles; return t.Count > 0 ? t[0] : AppConst.AppName; } }
         public static List<object> Ranges => Jx.GetList(Get(), "ranges");
         public static List<object> MenuByTab(string tab) => Menu.Where(it => Jx.Str(it, "tab", "") == tab).ToList();
         public static object MenuItem(string key) => Menu.FirstOrDefault(it => Jx.Str(it, "key", "") == key);

@@ -112,7 +112,7 @@ namespace Brimetra.Core
         {
             string tmp = Path.Combine(Path.GetTempPath(), "SylaviaUpdate");
             Directory.CreateDirectory(tmp);
-            string file = Path.Combine(tmp, "七家坡工作台-v" + ver + "-setup.exe");
+            string file = Path.Combine(tmp, AppConst.AppName + "-v" + ver + "-setup.exe");
             string part = file + ".part";
             using (HttpResponseMessage resp = await Http.Api.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
             {
