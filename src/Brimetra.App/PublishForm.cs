@@ -183,9 +183,9 @@ namespace Brimetra.App
             _departure.ReadOnly = true;
             _departure.Text = existing != null ? Jx.Str(existing, "departure", "") : "";
             _stack.Controls.Add(_departure);
-            var pick1 = Ui.GhostButton("地图选点", (_, __) => PickLocation("departure"), 90);
-            pick1.Margin = new Padding(0, 4, 0, 0);
-            _stack.Controls.Add(pick1);
+            var depBtn = Ui.GhostButton("地图选点", (_, __) => PickLocation("departure"), 90);
+            depBtn.Margin = new Padding(0, 4, 0, 0);
+            _stack.Controls.Add(depBtn);
 
             _stack.Controls.Add(new Label
             {
@@ -199,9 +199,9 @@ namespace Brimetra.App
             _arrive.ReadOnly = true;
             _arrive.Text = existing != null ? Jx.Str(existing, "arrive", "") : "";
             _stack.Controls.Add(_arrive);
-            var pick2 = Ui.GhostButton("地图选点", (_, __) => PickLocation("arrive"), 90);
-            pick2.Margin = new Padding(0, 4, 0, 0);
-            _stack.Controls.Add(pick2);
+            var arriveBtn = Ui.GhostButton("地图选点", (_, __) => PickLocation("arrive"), 90);
+            arriveBtn.Margin = new Padding(0, 4, 0, 0);
+            _stack.Controls.Add(arriveBtn);
 
             _stack.Controls.Add(new Label
             {
@@ -446,17 +446,17 @@ namespace Brimetra.App
             _departure = Ui.Input("", false, 360); _departure.ReadOnly = true;
             if (existing != null) _departure.Text = Jx.Str(existing, "departure", "");
             _stack.Controls.Add(_departure);
-            var pick1 = Ui.GhostButton("地图选点", (_, __) => PickLocation(true), 90);
-            pick1.Margin = new Padding(0, 4, 0, 0);
-            _stack.Controls.Add(pick1);
+            var depBtn = Ui.GhostButton("地图选点", (_, __) => PickLocation(true), 90);
+            depBtn.Margin = new Padding(0, 4, 0, 0);
+            _stack.Controls.Add(depBtn);
 
             _stack.Controls.Add(FieldLabel("* 终点", 12, 4));
             _arrive = Ui.Input("", false, 360); _arrive.ReadOnly = true;
             if (existing != null) _arrive.Text = Jx.Str(existing, "arrive", "");
             _stack.Controls.Add(_arrive);
-            var pick2 = Ui.GhostButton("地图选点", (_, __) => PickLocation(false), 90);
-            pick2.Margin = new Padding(0, 4, 0, 0);
-            _stack.Controls.Add(pick2);
+            var arriveBtn = Ui.GhostButton("地图选点", (_, __) => PickLocation(false), 90);
+            arriveBtn.Margin = new Padding(0, 4, 0, 0);
+            _stack.Controls.Add(arriveBtn);
 
             _stack.Controls.Add(FieldLabel("* 人数", 12, 4));
             _provide = new NumericUpDown { Font = Theme.FBody, Width = 120, Minimum = 1, Maximum = 10, Value = 1 };

@@ -590,14 +590,14 @@ namespace Brimetra.App
                 if (biz == "Villa")
                 {
                     int bw = (cardWidth - 12) / 2;
-                    var btn1 = Ui.PrimaryButton("➕ 发布" + name, (_, __) => AppShell.OpenInline(new HousePublishForm(0)), bw);
-                    btn1.Height = 44;
-                    btn1.Margin = Padding.Empty;
-                    var btn2 = Ui.GhostButton("🏠 " + RemoteConfig.ManageLabel(biz), (_, __) => ShowSub(RemoteConfig.ManageLabel(biz), p => BuildMyHouses(p)), bw);
-                    btn2.Height = 44;
-                    btn2.Margin = new Padding(12, 0, 0, 0);
-                    rolePanel.Controls.Add(btn1);
-                    rolePanel.Controls.Add(btn2);
+                    var publishBtn = Ui.PrimaryButton("➕ 发布" + name, (_, __) => AppShell.OpenInline(new HousePublishForm(0)), bw);
+                    publishBtn.Height = 44;
+                    publishBtn.Margin = Padding.Empty;
+                    var manageBtn = Ui.GhostButton("🏠 " + RemoteConfig.ManageLabel(biz), (_, __) => ShowSub(RemoteConfig.ManageLabel(biz), p => BuildMyHouses(p)), bw);
+                    manageBtn.Height = 44;
+                    manageBtn.Margin = new Padding(12, 0, 0, 0);
+                    rolePanel.Controls.Add(publishBtn);
+                    rolePanel.Controls.Add(manageBtn);
                 }
                 else
                 {
@@ -909,15 +909,15 @@ namespace Brimetra.App
             var companyName = Jx.Str(d, "companyName", Jx.Str(d, "company_name", ""));
             if (!string.IsNullOrEmpty(companyName))
             {
-                var card2 = Ui.Card();
-                card2.Margin = new Padding(0, 0, 0, 12);
-                card2.Controls.Add(Ui.Text("企业信息", Theme.FSubTitle, Theme.Text));
-                card2.Controls[0].Location = new Point(16, 14);
+                var companyCard = Ui.Card();
+                companyCard.Margin = new Padding(0, 0, 0, 12);
+                companyCard.Controls.Add(Ui.Text("企业信息", Theme.FSubTitle, Theme.Text));
+                companyCard.Controls[0].Location = new Point(16, 14);
                 int y2 = 46;
-                AddInfoRow(card2, CardWidth(), "企业名称", companyName, ref y2);
-                AddInfoRow(card2, CardWidth(), "信用代码", Jx.Str(d, "creditCode", Jx.Str(d, "credit_code", "-")), ref y2);
-                card2.Size = new Size(CardWidth(), y2 + 8);
-                panel.Controls.Add(card2);
+                AddInfoRow(companyCard, CardWidth(), "企业名称", companyName, ref y2);
+                AddInfoRow(companyCard, CardWidth(), "信用代码", Jx.Str(d, "creditCode", Jx.Str(d, "credit_code", "-")), ref y2);
+                companyCard.Size = new Size(CardWidth(), y2 + 8);
+                panel.Controls.Add(companyCard);
             }
 
             var bank = Ui.Card();
